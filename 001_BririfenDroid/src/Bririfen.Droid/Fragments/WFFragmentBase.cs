@@ -1,0 +1,26 @@
+using System;
+using AndroidX.Fragment.App;
+using Bririfen.Droid.Infrastructure;
+
+namespace Bririfen.Droid.Fragments
+{
+    public class WFFragmentBase : Fragment
+    {
+		protected int defaultPadding = Platform.ConvertPixelsToDip(20);
+		protected int fontSizeHeader = 22;
+		protected int fontSizeRegular = 17;
+		protected int fontSizeSmall = 15;
+		protected int fontSizeTiny = 12;
+		protected int buttonHeight = Platform.ConvertPixelsToDip(44);
+		protected int buttonPadding = Platform.ConvertPixelsToDip(10);
+		protected int buttonHeightSmall = Platform.ConvertPixelsToDip(28);
+		protected int buttonFontSize = 15;
+		protected int buttonFontSizeSmall = 12;
+
+		protected string lineBreaker = Environment.NewLine;
+
+		public WFFragmentBase()
+		{
+		}
+    }
+}

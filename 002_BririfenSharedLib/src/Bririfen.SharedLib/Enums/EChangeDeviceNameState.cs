@@ -1,0 +1,10 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum EChangeDeviceNameState
+    {
+        Initial
+        , Changing
+        , Failed
+        , Success
+    }
+}

@@ -1,0 +1,10 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum EChangePasswordState
+    {
+        Initial
+        , Changing
+        , Failed
+        , Success
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Bririfen.SharedLib.Enums
+{
+    public enum EDataType
+    {
+        SignedInt32,
+        UnsingedInt32,
+        Byte,
+        String,
+        Bool,
+        ErrorState,
+        DeviceState,
+        EnabledTrigger,
+        SignalType,
+        CableBreak,
+        DitherEnable,
+        SolenoidType,
+        System
+    }
+}

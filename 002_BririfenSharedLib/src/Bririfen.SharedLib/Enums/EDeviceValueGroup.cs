@@ -1,0 +1,9 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum EDeviceValueGroup
+    {
+        Input,
+        Functions,
+        Output
+    }
+}

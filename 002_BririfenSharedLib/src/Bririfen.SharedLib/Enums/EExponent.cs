@@ -1,0 +1,10 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum EExponent
+    {
+        Nothing,
+        Zero,
+        Kilo,
+        Mega
+    }
+}

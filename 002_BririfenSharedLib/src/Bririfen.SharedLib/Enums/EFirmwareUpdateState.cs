@@ -1,0 +1,15 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum EFirmwareUpdateState
+    {
+        Initial
+        , SearchingForUpdates
+        , UpdatesFound
+        , NoUpdatesFound
+        , Downloaded
+        , NotDownloaded
+        , Updating
+        , Success
+        , Error
+    }
+}

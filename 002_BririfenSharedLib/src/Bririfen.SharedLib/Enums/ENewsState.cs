@@ -1,0 +1,10 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum ENewsState
+    {
+        Unknown
+        , UpToDate
+        , WeGotNews
+        , NewsError
+    }
+}

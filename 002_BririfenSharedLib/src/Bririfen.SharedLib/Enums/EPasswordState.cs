@@ -1,0 +1,10 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum EPasswordState
+    {
+        Initial
+        , NoPasswordSet
+        , PasswordSetNoLogin
+        , PasswordSetLoggedIn
+    }
+}

@@ -1,0 +1,11 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum ERestoreDeviceConfigState
+    {
+        Initial
+        , ConfigLoaded
+        , Restoring
+        , RestoreOK
+        , RestoreNOK
+    }
+}

@@ -1,0 +1,10 @@
+namespace Bririfen.SharedLib.Enums
+{
+    public enum ESetSwitchState
+    {
+        Initial
+        , Saving
+        , SaveOK
+        , SaveNOK
+    }
+}

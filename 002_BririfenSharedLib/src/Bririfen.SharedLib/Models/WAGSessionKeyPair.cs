@@ -1,0 +1,8 @@
+namespace Bririfen.SharedLib.Models
+{
+    public class WAGSessionKeyPair
+    {
+        public byte[] receiveKey;
+        public byte[] sendKey;
+    }
+}
