@@ -239,17 +239,17 @@ namespace Bririfen.Droid.Fragments
 
                 if (e.PropertyName == "NewsState")
                 {
-                    if (viewModel.NewsState == Bririfen.SharedLib.Enums.ENewsState.NEW_NEWS_AVAILABEL)
+                    if (viewModel.NewsState == Bririfen.SharedLib.Enums.ENewsState.WeGotNews)
                     {
                         Toaster.ShowToast(LocalizedString.GetString("NewNews"));
                     }
 
-                    if (viewModel.NewsState == Bririfen.SharedLib.Enums.ENewsState.NO_NEW_NEWS)
+                    if (viewModel.NewsState == Bririfen.SharedLib.Enums.ENewsState.UpToDate)
                     {
                         Toaster.ShowToast(LocalizedString.GetString("NewUpToDate"));
                     }
 
-                    if (viewModel.NewsState == Bririfen.SharedLib.Enums.ENewsState.PARSE_ERROR)
+                    if (viewModel.NewsState == Bririfen.SharedLib.Enums.ENewsState.NewsError)
                     {
                         Toaster.ShowToast(LocalizedString.GetString("NewsError"), true);
 

@@ -2,9 +2,9 @@ namespace Bririfen.SharedLib.Enums
 {
     public enum EChangeDeviceNameState
     {
-        Initial
+        Entering
         , Changing
-        , Failed
-        , Success
+        , ErrorNewNameCannotSet
+        , NewScriptAvailableSuccess
     }
 }

@@ -2,9 +2,9 @@ namespace Bririfen.SharedLib.Enums
 {
     public enum EChangePasswordState
     {
-        Initial
+        Unknown
         , Changing
-        , Failed
-        , Success
+        , NOK
+        , OK
     }
 }

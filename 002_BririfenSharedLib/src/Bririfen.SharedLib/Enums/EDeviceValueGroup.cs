@@ -4,6 +4,7 @@ namespace Bririfen.SharedLib.Enums
     {
         Input,
         Functions,
-        Output
+        Output,
+        Ramp = Functions
     }
 }

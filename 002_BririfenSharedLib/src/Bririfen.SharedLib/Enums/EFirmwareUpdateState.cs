@@ -2,14 +2,14 @@ namespace Bririfen.SharedLib.Enums
 {
     public enum EFirmwareUpdateState
     {
-        Initial
-        , SearchingForUpdates
-        , UpdatesFound
+        CHECKING
+        , NOUPDATE
+        , UPDATEFOUND
         , NoUpdatesFound
         , Downloaded
-        , NotDownloaded
+        , UPDATEFAILED
         , Updating
-        , Success
-        , Error
+        , UPDATEOK
+        , UPDATENOK
     }
 }

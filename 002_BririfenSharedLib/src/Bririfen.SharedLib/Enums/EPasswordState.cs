@@ -2,9 +2,9 @@ namespace Bririfen.SharedLib.Enums
 {
     public enum EPasswordState
     {
-        Initial
-        , NoPasswordSet
-        , PasswordSetNoLogin
-        , PasswordSetLoggedIn
+        Unknown
+        , Disabled
+        , Protected
+        , Enabled
     }
 }

@@ -4,8 +4,8 @@ namespace Bririfen.SharedLib.Enums
     {
         Initial
         , ConfigLoaded
-        , Restoring
-        , RestoreOK
-        , RestoreNOK
+        , Waiting
+        , Result_OK
+        , Result_NOK
     }
 }

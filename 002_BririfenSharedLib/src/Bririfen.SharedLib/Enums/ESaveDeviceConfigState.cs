@@ -2,12 +2,12 @@ namespace Bririfen.SharedLib.Enums
 {
     public enum ESaveDeviceConfigState
     {
-        Initial
-        , Reading
-        , ReadOK
-        , ReadNOK
+        NotRead
+        , ReadValuesError
+        , ValuesReadAndSavable
+        , ValuesReadNotSavable
         , Saving
-        , SavedOK
-        , SavedNOK
+        , ConfigFileSaved
+        , SaveConfigFileError
     }
 }

@@ -2,9 +2,9 @@ namespace Bririfen.SharedLib.Enums
 {
     public enum ESetSwitchState
     {
-        Initial
-        , Saving
-        , SaveOK
-        , SaveNOK
+        init
+        , saving
+        , saved
+        , savenok
     }
 }

@@ -2,15 +2,15 @@ namespace Bririfen.SharedLib.Enums
 {
     public enum ESoftwareUpdateState
     {
-        Initial
+        Search
         , SearchingForUpdates
-        , UpdatesFound
-        , NoUpdatesFound
-        , UpdatesWithAccessCodeFound
+        , ShowUpdateFound
+        , ShowUpdateNoneFound
+        , ShowUpdateNoAccessCode
         , Downloaded
-        , NotDownloaded
+        , ShowDownloadFail
         , Updating
-        , Success
-        , Error
+        , ShowUpdateSuccess
+        , ShowUpdateFail
     }
 }

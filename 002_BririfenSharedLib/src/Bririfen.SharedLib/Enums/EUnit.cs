@@ -15,5 +15,6 @@ namespace Bririfen.SharedLib.Enums
         ,Digital
         ,Bus
         ,MilliSeconds
+        ,Bar
     }
 }

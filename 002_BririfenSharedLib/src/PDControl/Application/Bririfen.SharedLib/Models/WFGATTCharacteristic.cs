@@ -1,5 +1,4 @@
 using Bririfen.SharedLib.Enums;
-using Bririfen.SharedLib.Helpers;
 using Bririfen.SharedLib.Infrastructure;
 using Bririfen.SharedLib.Resources;
 using System;
@@ -122,7 +121,7 @@ namespace Bririfen.SharedLib.Models
                 if (IsEncrypted)
                     data = DecrypedValue(data);
 
-				if (DataType == EDataType.Int)
+				if (DataType == EDataType.SignedInt32)
 				{
 					if (BitConverter.IsLittleEndian)
 						Array.Reverse(data);
@@ -303,7 +302,7 @@ namespace Bririfen.SharedLib.Models
                 if (IsEncrypted)
                     value = EncryptValue(value);
 
-                if (DataType == EDataType.Int)
+                if (DataType == EDataType.SignedInt32)
                 {
                     decimal setValue = decimal.Parse(value);
 
