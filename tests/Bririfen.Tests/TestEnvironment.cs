@@ -1,0 +1,19 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace Bririfen.Tests
+{
+    // The app keeps its database and update files under the user's documents folder: give the test run its own.
+    internal static class TestEnvironment
+    {
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "bririfen-tests-" + Environment.ProcessId);
+            Directory.CreateDirectory(home);
+            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", home);
+        }
+    }
+}
