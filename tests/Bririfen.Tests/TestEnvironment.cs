@@ -11,9 +11,8 @@ namespace Bririfen.Tests
         internal static void Init()
         {
             string home = Path.Combine(Path.GetTempPath(), "bririfen-tests-" + Environment.ProcessId);
-            Directory.CreateDirectory(home);
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
             Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", home);
         }
     }
 }
