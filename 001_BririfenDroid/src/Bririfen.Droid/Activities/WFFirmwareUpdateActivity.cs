@@ -48,7 +48,7 @@ namespace Bririfen.Droid.Activities
         {
             base.OnCreate(savedInstanceState);
 
-            Platform.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             Xamarin.Essentials.DeviceDisplay.KeepScreenOn = true;
 
             SetContentView(Resource.Layout.wfFirmwareUpdateLayout);

@@ -245,6 +245,14 @@ namespace Bririfen.Droid.Activities
             this.EditValue(position);
         }
 
+        // draws the eye to the device-enable row: values can be edited only while the device is disabled
+        private async void AnimateDeviceEnable()
+        {
+            this.deviceEnabledContainer.Alpha = 0.3f;
+            await Task.Delay(300);
+            this.deviceEnabledContainer.Alpha = 1f;
+        }
+
         private void DeviceEnabled_Click(object sender, EventArgs e)
         {
             // Check if login is neccessary

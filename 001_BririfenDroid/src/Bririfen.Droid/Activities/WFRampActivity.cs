@@ -20,15 +20,11 @@ using Bririfen.SharedLib.Infrastructure;
 using Bririfen.SharedLib.Models;
 using Bririfen.SharedLib.Services;
 using Newtonsoft.Json;
-using Bririfen.SharedLib.Versions.V2;
 
 using Xamarin.Essentials;
-using Distance = Bririfen.SharedLib.Versions.V2.Distance;
 using AndroidX.AppCompat.Widget;
-using Bririfen.SharedLib.Versions.V1x1;
 using Android.Content.PM;
 using Android.Graphics;
-using Bririfen.Droid.Tables;
 
 namespace Bririfen.Droid.Activities
 {

@@ -40,7 +40,7 @@ namespace Bririfen.Droid.Activities
         {
             base.OnCreate(savedInstanceState);
 
-            Platform.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
 
             DeviceDisplay.KeepScreenOn = true;
 

@@ -18,10 +18,7 @@ using AndroidHUD;
 using AndroidX.Core.App;
 using AndroidX.Core.Content;
 using AndroidX.Core.Graphics;
-using Bririfen.Droid.Core;
-using Bririfen.Droid.Dialogs;
 using Bririfen.Droid.Infrastructure;
-using Bririfen.SharedLib.Devices;
 using Bririfen.SharedLib.Enums;
 using Bririfen.SharedLib.Infrastructure;
 using Bririfen.SharedLib.Services;
@@ -71,7 +68,7 @@ namespace Bririfen.Droid.Activities
         {
             base.OnCreate(savedInstanceState);
 
-            Platform.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             DeviceDisplay.KeepScreenOn = true;
 
             SetContentView(Resource.Layout.activity_save_configuration);

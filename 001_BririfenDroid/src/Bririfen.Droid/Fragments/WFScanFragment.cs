@@ -33,7 +33,6 @@ using Bririfen.Droid.Infrastructure;
 using Bririfen.SharedLib.Infrastructure;
 using Bririfen.SharedLib.Interfaces;
 using Bririfen.SharedLib.Models;
-using Bririfen.SharedLib.Plugin.BluetoothLE;
 using Bririfen.SharedLib.Services;
 using Bririfen.SharedLib.ViewModels;
 

@@ -32,12 +32,12 @@ using System.Globalization;
 namespace Bririfen.Droid.Activities
 {
     [Activity(Theme = "@style/AppTheme.NoActionBar", ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize)]
-    public class WFSoftwareUpdateActivity : WFDeviceConnectedActivityBase, Interfaces.IReportProgress
+    public class WFSoftwareUpdateActivity : WFDeviceConnectedActivityBase, SharedLib.Interfaces.IReportProgress
     {
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            Platform.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             // set the screen to be always on
             Xamarin.Essentials.DeviceDisplay.KeepScreenOn = true;
             SetContentView(Resource.Layout.wfsoftwareupdateactivity);
@@ -387,7 +387,7 @@ namespace Bririfen.Droid.Activities
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            Platform.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             // set culture info
             WFApplicationState.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName.ToLower();
             switch (WFApplicationState.CurrentCulture)

@@ -52,7 +52,7 @@ namespace Bririfen.Droid
         {
             base.OnCreate(savedInstanceState);
 
-            Platform.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             DeviceDisplay.KeepScreenOn = true;
 
             if ((int)Android.OS.Build.VERSION.SdkInt >= 21)

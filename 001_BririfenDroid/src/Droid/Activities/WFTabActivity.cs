@@ -48,7 +48,7 @@ namespace Bririfen.Droid
         {
             base.OnCreate(bundle);
 
-            Platform.Init(this, bundle);
+            Xamarin.Essentials.Platform.Init(this, bundle);
             DeviceDisplay.KeepScreenOn = true;
 
             viewModel = new WFConfigViewModel();

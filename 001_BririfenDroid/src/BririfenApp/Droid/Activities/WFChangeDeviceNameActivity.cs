@@ -15,7 +15,6 @@ using Android.Views.InputMethods;
 using Android.Widget;
 using Java.Lang;
 using Bririfen.Droid.Infrastructure;
-using Bririfen.SharedLib.Constants;
 using static Android.Views.View;
 
 namespace Bririfen.Droid.Activities

@@ -10,7 +10,6 @@ using Android.Views;
 using Android.Widget;
 using Bririfen.Droid.Infrastructure;
 using Bririfen.Droid.Services;
-using Bririfen.SharedLib.Constants;
 using Bririfen.SharedLib.Entities;
 using Bririfen.SharedLib.Infrastructure;
 

@@ -5,7 +5,6 @@ using Plugin.BluetoothLE;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Bririfen.Droid.Dialogs;
 using Bririfen.SharedLib.Enums;
 using Bririfen.SharedLib.Infrastructure;
 using Bririfen.SharedLib.Models;
