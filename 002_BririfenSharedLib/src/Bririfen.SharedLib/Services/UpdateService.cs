@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Bririfen.SharedLib.Models;
+using Newtonsoft.Json;
 
 namespace Bririfen.SharedLib.Services
 {
@@ -11,6 +16,10 @@ namespace Bririfen.SharedLib.Services
             Software,
             MCUFirmware
         }
+
+        private const string updatesURL = "https://files.company.example/updates/";
+
+        private static readonly HttpClient httpClient = new HttpClient();
 
         private readonly string rootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "updates");
 
@@ -31,6 +40,36 @@ namespace Bririfen.SharedLib.Services
                 }
             }
             return 0;
+        }
+
+        public async Task<List<WFUpdateInfo>> GetUpdateInfos(string deviceType, UpdateType type)
+        {
+            try
+            {
+                string json = await httpClient.GetStringAsync(GetUpdateURL(deviceType, type, "updates.json"));
+                return JsonConvert.DeserializeObject<List<WFUpdateInfo>>(json);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public async Task<byte[]> DownloadFileAsync(string deviceType, UpdateType type, string path)
+        {
+            try
+            {
+                return await httpClient.GetByteArrayAsync(GetUpdateURL(deviceType, type, path));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static string GetUpdateURL(string deviceType, UpdateType type, string path)
+        {
+            return updatesURL + deviceType.ToLowerInvariant() + "/" + type.ToString().ToLowerInvariant() + "/" + path;
         }
 
         public void CreateRootFolder()
