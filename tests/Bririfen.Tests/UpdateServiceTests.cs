@@ -12,7 +12,7 @@ namespace Bririfen.Tests
     {
         // Paths as WFScanFragment, WFFirmwareUpdateActivity and WFSoftwareUpdateActivity build them.
         [Theory]
-        [InlineData("PD3", UpdateService.UpdateType.Firmware, "1.4.0", null, "1_4/1_4_0_apploader.gbl")]
+        [InlineData("PD3", UpdateService.UpdateType.Firmware, "1.3.1", null, "1_3/1_3_1_apploader.gbl")]
         [InlineData("pd3", UpdateService.UpdateType.Software, "1.4.0", null, "1_4/1_4_0_GESO_A.bin")]
         [InlineData("pd3", UpdateService.UpdateType.MCUFirmware, "1.5.0", "PD3-1500", "1_5/1_5_0_GESO_IOL.bin")]
         public async Task ListsAndDownloadsAnUpdate(string deviceType, UpdateService.UpdateType type, string version, string accessCode, string path)
