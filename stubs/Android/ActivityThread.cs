@@ -86,6 +86,10 @@ namespace Android.App
         // creates the [Application] class of the app and launches its main launcher activity on the UI thread
         public static void Start(Assembly app)
         {
+            if (uiThread != null)
+            {
+                throw new InvalidOperationException("The app is already running");
+            }
             AppAssembly = app;
             AppDirectory = Path.GetDirectoryName(app.Location);
             Type applicationType = app.GetTypes().Single(t => t.GetCustomAttribute<ApplicationAttribute>() != null);
@@ -364,7 +368,7 @@ namespace Android.App
             if (a.Window.Focus == null)
             {
                 // the window gives the focus to its first field that takes it in touch mode
-                a.Window.Focus = Screen.Views(a.Window.Decor).OfType<EditText>().FirstOrDefault();
+                a.Window.Focus = Screen.Views(a.Window.Decor).OfType<EditText>().FirstOrDefault(e => e.IsShown);
             }
         }
 

@@ -456,7 +456,7 @@ namespace Android.Views
             string header = element.Attributes().FirstOrDefault(a => a.Name.LocalName == "headerLayout")?.Value;
             if (header != null && view is Google.Android.Material.Navigation.NavigationView navigationView)
             {
-                navigationView.headers.Add(Inflate(Resources.IdOf(header), null, false));
+                navigationView.AddView(Inflate(Resources.IdOf(header), null, false));
             }
             if (view is ViewGroup group)
             {
