@@ -322,7 +322,7 @@ namespace Bririfen.Droid.Activities
                 {
                     try
                     {
-                        if (int.Parse(BTLEDeviceService.CurrentDeviceConfig.GetPropertyValue("PasswordState")) == (int)WFGATTCharacteristicPasswordState.NotReady)
+                        if (int.Parse(BTLEDeviceService.CurrentDeviceConfig.GetPropertyValue("PasswordState")) == 1)
                         {
                             this.needsLoginToEdit = true;
                         }
@@ -372,23 +372,23 @@ namespace Bririfen.Droid.Activities
 
         private void SetDeviceEnabledState(int enabledState)
         {
-            if (enabledState == (int)WFGATTCharacteristicEnableConditions.Off)
+            if (enabledState == (int)WFDeviceConfig.EDeviceEnableState.Off)
             {
                 this.deviceEnabled.Text = LocalizedString.GetString("DeviceEnabledConditionOff");
             }
-            else if (enabledState == (int)WFGATTCharacteristicEnableConditions.On)
+            else if (enabledState == (int)WFDeviceConfig.EDeviceEnableState.On)
             {
                 this.deviceEnabled.Text = LocalizedString.GetString("DeviceEnabledConditionOn");
             }
-            else if (enabledState == (int)WFGATTCharacteristicEnableConditions.Bus)
+            else if (enabledState == (int)WFDeviceConfig.EDeviceEnableState.Bus)
             {
                 this.deviceEnabled.Text = LocalizedString.GetString("DeviceEnabledConditionBus");
             }
-            else if (enabledState == (int)WFGATTCharacteristicEnableConditions.ExternalNormal)
+            else if (enabledState == (int)WFDeviceConfig.EDeviceEnableState.DigitalInput)
             {
                 this.deviceEnabled.Text = LocalizedString.GetString("DeviceEnabledConditionDigitalInput");
             }
-            else if (enabledState == (int)WFGATTCharacteristicEnableConditions.ExternalInversed)
+            else if (enabledState == (int)WFDeviceConfig.EDeviceEnableState.DigitalInputInverted)
             {
                 this.deviceEnabled.Text = LocalizedString.GetString("DeviceEnabledConditionDigitalInputInverted");
             }
@@ -396,22 +396,22 @@ namespace Bririfen.Droid.Activities
 
         private void SetDeviceState(int deviceState)
         {
-            if (deviceState == (int)EDeviceStatus.DeviceStateInit)
+            if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Init)
             {
                 this.deviceStatus.Text = LocalizedString.GetString("DeviceStateInit");
                 this.deviceStatus.SetTextColor(Android.Graphics.Color.ParseColor("#AC162C"));
             }
-            else if (deviceState == (int)EDeviceStatus.DeviceStateDisabled)
+            else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Disabled)
             {
                 this.deviceStatus.Text = LocalizedString.GetString("DeviceStateDisabled");
                 this.deviceStatus.SetTextColor(Android.Graphics.Color.ParseColor("#AC162C"));
             }
-            else if (deviceState == (int)EDeviceStatus.DeviceStateHold)
+            else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Hold)
             {
                 this.deviceStatus.Text = LocalizedString.GetString("DeviceStateHold");
                 this.deviceStatus.SetTextColor(Android.Graphics.Color.Rgb(224, 187, 0));
             }
-            else if (deviceState == (int)EDeviceStatus.DeviceStateActive)
+            else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Active)
             {
                 this.deviceStatus.Text = LocalizedString.GetString("DeviceStateActive");
                 this.deviceStatus.SetTextColor(Android.Graphics.Color.Rgb(0, 85, 0));
@@ -527,9 +527,9 @@ namespace Bririfen.Droid.Activities
                 isSignalTypeBus = true;
             }
 
-            if (isSignalTypeBus && (which > (int)WFGATTCharacteristicEnableConditions.On))
+            if (isSignalTypeBus && (which > (int)WFDeviceConfig.EDeviceEnableState.On))
             {
-                which = (int)WFGATTCharacteristicEnableConditions.Bus;
+                which = (int)WFDeviceConfig.EDeviceEnableState.Bus;
             }
                 
 

@@ -76,7 +76,7 @@ namespace Bririfen.SharedLib.Interfaces
 
         Task RefreshParameters();
 
-        Task<bool> SetPasswordAsync(string password, Boolean isLogin);
+        Task<bool> SetPasswordAsync(string password, Boolean isLogin = false);
 
         Task GetPasswordStateAsync();
 
