@@ -67,7 +67,7 @@ namespace Android.App
 
         private static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private static readonly List<Activity> stack = new List<Activity>();
-        private static readonly HashSet<string> granted = new HashSet<string>();
+        private static HashSet<string> granted;
         private static readonly List<string> toasts = new List<string>();
         private static Thread uiThread;
         private static volatile bool busy;
@@ -404,8 +404,12 @@ namespace Android.App
             Post(() => OpenOtherApp(new OtherApp { Intent = intent, Caller = Top, RequestCode = -1, Picked = picked }));
         }
 
+        // the permissions the user granted stay granted, as on a phone: they are kept in the phone's storage
+        private static string GrantsFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".granted-permissions");
+
         internal static Permission CheckPermission(string permission)
         {
+            granted = granted ?? new HashSet<string>(File.Exists(GrantsFile) ? File.ReadAllLines(GrantsFile) : new string[0]);
             bool declared = AppManifest.Permissions.Contains(permission);
             return declared && (granted.Contains(permission) || !DangerousPermissions.Contains(permission)) ? Permission.Granted : Permission.Denied;
         }
@@ -656,6 +660,7 @@ namespace Android.App
             if (allow)
             {
                 prompt.Asked.ForEach(p => granted.Add(p));
+                File.WriteAllLines(GrantsFile, granted);
             }
             Permission[] results = prompt.Permissions.Select(CheckPermission).ToArray();
             Activity activity = prompt.Activity;

@@ -170,7 +170,7 @@ namespace Android.Views
             }
             else
             {
-                what = "settings " + intent.Action + " " + data;
+                what = ("settings " + intent.Action + " " + data).TrimEnd();
             }
             return "== other app: " + what + (chooser == null ? string.Empty : " (chosen from " + Quote(chooser) + ")");
         }

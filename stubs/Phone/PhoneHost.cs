@@ -15,7 +15,7 @@ namespace Phone
     public static class PhoneHost
     {
         private static readonly TimeSpan Quiet = TimeSpan.FromMilliseconds(400);
-        private static readonly TimeSpan Settle = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan Settle = TimeSpan.FromSeconds(3);
 
         public static Exception Crash => ActivityThread.Crash;
 
