@@ -106,6 +106,25 @@ namespace Android.App
             });
         }
 
+        // the user closes every screen of the app and opens it again from the launcher (the process, and so its statics, stay)
+        public static void Relaunch()
+        {
+            Invoke(() =>
+            {
+                Other = null;
+                Prompt = null;
+                InBackground = false;
+                stack.AsEnumerable().Reverse().ToList().ForEach(a =>
+                {
+                    a.finishing = true;
+                    Destroy(a);
+                });
+                TakeToasts();
+                Launch(null, new Intent(Application, MainLauncher), -1);
+                return true;
+            });
+        }
+
         private static Type MainLauncher => AppAssembly.GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
 
         private static void Loop()

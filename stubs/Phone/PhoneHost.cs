@@ -23,9 +23,16 @@ namespace Phone
 
         public static string CrashText => "CRASH " + Crash;
 
-        // gives the phone its storage (HOME with a Documents folder), creates the app and launches its main activity
+        // gives the phone its storage (HOME with a Documents folder), creates the app and launches its main activity;
+        // when the app runs already, closes all its screens and launches the main activity again
         public static void Start(string home)
         {
+            if (ActivityThread.AppAssembly != null)
+            {
+                ActivityThread.Relaunch();
+                ActivityThread.WaitForIdle(Quiet, Settle);
+                return;
+            }
             Directory.CreateDirectory(Path.Combine(home, "Documents"));
             Environment.SetEnvironmentVariable("HOME", home);
             BleSimulation.SettingsRequested += () => Application.Context.StartActivity(new Intent("android.settings.BLUETOOTH_SETTINGS"));
