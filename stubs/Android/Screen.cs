@@ -62,9 +62,11 @@ namespace Android.Views
             }
         }
 
+        // a plain view with an id (a marker such as a list item's unread bar) shows as its id
         internal static IEnumerable<string> Texts(View root)
         {
-            return Shown(root).Select(v => v is ViewGroup ? null : v.Describe()).Where(t => t != null && t != "(tap)");
+            return Shown(root).Select(v => v is ViewGroup ? null : v.GetType() == typeof(View) && v.Id != View.NoId ? Label(v).TrimEnd() : v.Describe())
+                .Where(t => t != null && t != "(tap)");
         }
 
         private static string Label(View view)

@@ -30,7 +30,7 @@ namespace Bririfen.Tests
             Assert.False(viewModel.IsGettingNews, "GetNewsAsync did not finish");
         }
 
-        private static AppRepository EmptyNewsDatabase(string language)
+        internal static AppRepository EmptyNewsDatabase(string language)
         {
             WFApplicationState.CurrentCulture = language;
             WFApplicationState.NewsUpdateChecked = false;
@@ -92,6 +92,28 @@ namespace Bririfen.Tests
         }
 
         [Fact]
+        public async Task GetNewsAsync_MarksOldNewsReadOnlyWhenNoNewsWereStored()
+        {
+            AppRepository repository = EmptyNewsDatabase("en");
+            using (WFNewsViewModel viewModel = new WFNewsViewModel())
+            {
+                await GetNewsAsync(viewModel, false);
+            }
+            repository.GetLatestNews("en", DateTime.MinValue).Where(n => n.NewsUid != "1203").ToList().ForEach(n => repository.DeleteNews(n));
+            await repository.UpdateSettingsAsync("LAST_NEWS_UPDATE", DateTime.UtcNow.AddDays(-60d).ToFileTimeUtc().ToString());
+            WFApplicationState.NewsUpdateChecked = false;
+
+            using (WFNewsViewModel viewModel = new WFNewsViewModel())
+            {
+                await GetNewsAsync(viewModel, false);
+            }
+
+            List<News> stored = repository.GetLatestNews("en", DateTime.UtcNow.AddDays(-180d));
+            Assert.Equal(new[] { "1175", "1198", "1203" }, stored.Where(n => !n.IsRead).Select(n => n.NewsUid).OrderBy(u => u));
+            Assert.Equal(3, NewsService.Instance().UnreadNews);
+        }
+
+        [Fact]
         public async Task GetSingleNewsAsync_ReturnsTheFullEntry()
         {
             WFApplicationState.CurrentCulture = "de";
@@ -117,7 +139,7 @@ namespace Bririfen.Tests
     [Collection("ServerStopped")]
     public class NewsServerStoppedTests
     {
-        private static async Task WaitForServerAsync(bool running)
+        internal static async Task WaitForServerAsync(bool running)
         {
             using (HttpClient client = new HttpClient())
             {
@@ -144,21 +166,30 @@ namespace Bririfen.Tests
             Assert.Fail("the server did not " + (running ? "start" : "stop"));
         }
 
-        [Fact]
-        public async Task GetNewsAsync_WithTheServerStopped_SetsTheErrorState()
+        // stored news stay on the screen without an error unless the user asked for a refresh
+        [Theory]
+        [InlineData(true, ENewsState.NewsError)]
+        [InlineData(false, ENewsState.Unknown)]
+        public async Task GetNewsAsync_WithTheServerStopped_SetsTheErrorStateWhenAsked(bool forceRefresh, ENewsState expected)
         {
             string stopFile = Environment.GetEnvironmentVariable("BRIRIFEN_SERVER_STOP_FILE");
             Assert.False(stopFile == null, "run the tests with stubs/Server/run-with-server.sh");
             WFApplicationState.CurrentCulture = "en";
             new AppRepository().InitDatabase();
+            using (WFNewsViewModel viewModel = new WFNewsViewModel())
+            {
+                await NewsTests.GetNewsAsync(viewModel, false);
+            }
+            WFApplicationState.NewsUpdateChecked = false;
             File.WriteAllText(stopFile, string.Empty);
             try
             {
                 await WaitForServerAsync(false);
                 using (WFNewsViewModel viewModel = new WFNewsViewModel())
                 {
-                    await NewsTests.GetNewsAsync(viewModel, true);
-                    Assert.Equal(ENewsState.NewsError, viewModel.NewsState);
+                    await NewsTests.GetNewsAsync(viewModel, forceRefresh);
+                    Assert.Equal(expected, viewModel.NewsState);
+                    Assert.Equal(forceRefresh, viewModel.NewsList.Count == 0);
                 }
             }
             finally
