@@ -120,6 +120,7 @@ namespace Android.App
                     Destroy(a);
                 });
                 TakeToasts();
+                AndroidHUD.AndHUD.Shared.TakeTexts(true);
                 Launch(null, new Intent(Application, MainLauncher), -1);
                 return true;
             });
@@ -459,12 +460,15 @@ namespace Android.App
             }
         }
 
-        internal static List<string> TakeToasts()
+        internal static List<string> TakeToasts(bool take = true)
         {
             lock (toasts)
             {
                 List<string> shown = toasts.ToList();
-                toasts.Clear();
+                if (take)
+                {
+                    toasts.Clear();
+                }
                 return shown;
             }
         }
@@ -473,9 +477,10 @@ namespace Android.App
 
         #region The user
 
-        public static string DescribeScreen()
+        // take: what was shown only for a while (toasts, HUD texts) counts as seen and is not described again
+        public static string DescribeScreen(bool take = true)
         {
-            return Invoke(() => Android.Views.Screen.Render());
+            return Invoke(() => Android.Views.Screen.Render(take));
         }
 
         // each action returns null when done, or what stood in the user's way

@@ -1,7 +1,9 @@
 // Stand-in for the Android-only packages Bririfen uses: Xamarin.Essentials, AndroidHUD, FFImageLoading, Plugin.FilePicker, Syncfusion's PDF viewer.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -82,6 +84,7 @@ namespace AndroidHUD
 
     public class AndHUD
     {
+        private readonly List<string> texts = new List<string>();
         private System.Threading.Timer timer;
 
         public static AndHUD Shared { get; } = new AndHUD();
@@ -99,6 +102,10 @@ namespace AndroidHUD
                 Status = status;
                 Progress = progress;
                 Showing = true;
+                if (progress < 0 && (texts.Count == 0 || texts[texts.Count - 1] != status))
+                {
+                    texts.Add(status);
+                }
                 timer?.Dispose();
                 timer = timeout.HasValue ? new System.Threading.Timer(_ => Dismiss(context), null, timeout.Value, System.Threading.Timeout.InfiniteTimeSpan) : null;
             }
@@ -112,6 +119,20 @@ namespace AndroidHUD
         public void ShowError(Context context, string status = null, MaskType maskType = MaskType.Black, TimeSpan? timeout = null)
         {
             Show(context, "✗ " + status, -1, maskType, timeout);
+        }
+
+        // the texts (without a progress) shown since the user last looked, but for the one showing now
+        internal string[] TakeTexts(bool take)
+        {
+            lock (this)
+            {
+                string[] shown = texts.Take(Showing && texts.LastOrDefault() == Status ? texts.Count - 1 : texts.Count).ToArray();
+                if (take)
+                {
+                    texts.Clear();
+                }
+                return shown;
+            }
         }
 
         public void Dismiss(Context context = null)

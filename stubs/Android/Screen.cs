@@ -175,7 +175,7 @@ namespace Android.Views
             return "== other app: " + what + (chooser == null ? string.Empty : " (chosen from " + Quote(chooser) + ")");
         }
 
-        internal static string Render()
+        internal static string Render(bool take)
         {
             var lines = new List<string>();
             Activity top = ActivityThread.Top;
@@ -227,13 +227,18 @@ namespace Android.Views
                 {
                     lines.Add("-- permission: allow " + AppManifest.Label + " to " + string.Join(", ", ActivityThread.Prompt.Asked.Select(p => p.Substring(p.LastIndexOf('.') + 1))) + "? (allow | deny)");
                 }
+                string[] hudTexts = AndroidHUD.AndHUD.Shared.TakeTexts(take);
+                if (hudTexts.Length > 0)
+                {
+                    lines.Add("-- HUD texts shown: " + string.Join(" > ", hudTexts.Select(Quote)));
+                }
                 if (AndroidHUD.AndHUD.Shared.Showing)
                 {
                     int progress = AndroidHUD.AndHUD.Shared.Progress;
                     lines.Add("-- HUD: " + Quote(AndroidHUD.AndHUD.Shared.Status ?? string.Empty) + (progress >= 0 ? " " + progress + "%" : string.Empty));
                 }
             }
-            lines.AddRange(ActivityThread.TakeToasts().Select(t => "-- toast: " + Quote(t)));
+            lines.AddRange(ActivityThread.TakeToasts(take).Select(t => "-- toast: " + Quote(t)));
             return string.Join(Environment.NewLine, lines);
         }
 

@@ -471,7 +471,7 @@ namespace Plugin.BluetoothLE
         {
             int enable = Number(EnableState);
             int signal = Number(SignalType);
-            int error = signal == 1 && Number(Cablebreak) == 1 ? 1 : 0;
+            int error = signal == 1 && Number(Cablebreak) == 1 ? 8 : 0;
             int input = signal == 1 ? 0 : (int)(5000 + 5000 * Math.Sin(seconds * 2 * Math.PI / 20));
             int status = enable == 0 ? 1 : enable == 1 || enable == 3 ? 3 : 2;
 

@@ -121,7 +121,7 @@ namespace Phone
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end && Crash == null)
             {
-                if (ActivityThread.DescribeScreen().IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (ActivityThread.DescribeScreen(false).IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return null;
                 }

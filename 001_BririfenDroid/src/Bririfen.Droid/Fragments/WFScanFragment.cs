@@ -480,6 +480,7 @@ namespace Bririfen.Droid.Fragments
                         // trigger update of device software
                         if (!result && connectionAttemps.Contains(connectionAttemp))
                         {
+                            StopTimer();
                             Activity.RunOnUiThread(() => { AndHUD.Shared.Show(Context, LocalizedString.GetString("SearchForUpdates"), -1, MaskType.Black); });
                             if(!await SoftwareUpdateRetry(firmwareVersion, lastRunningSoftwareOnDevice))
                             {

@@ -48,6 +48,7 @@ namespace Bririfen.SharedLib.ViewModels
 			{
 				DeviceList.Clear();
 				OnPropertyChanged(nameof(DeviceList));
+                timer?.Dispose();
                 timer = new Timer((object state) =>
                 {
                     if (timer != null)
