@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using Phone;
 using Plugin.BluetoothLE;
 using Xunit;
+using static Bririfen.Tests.DeviceJobsTests;
 
 namespace Bririfen.Tests
 {
@@ -35,32 +36,32 @@ namespace Bririfen.Tests
         public void ChangePasswordRefusesBadOnesProtectsTheDeviceAndAsksForLogin()
         {
             OpenSettings("SN8010");
-            Run("tap " + S("SettingChangePassword"));
-            string screen = Run("check wfchangepasswordactivity_password_switch on");
-            Assert.Contains("-- dialog: " + S("PasswordChange"), screen);
+            Do("tap " + Text("SettingChangePassword"));
+            string screen = Do("check wfchangepasswordactivity_password_switch on");
+            Assert.Contains("-- dialog: " + Text("PasswordChange"), screen);
             foreach (string bad in new[] { "abc", "abc def" })
             {
-                Run("dialog-type " + bad);
-                screen = Run("dialog " + S("Apply"));
-                Assert.Contains("-- toast: \"" + S("PasswordRequirementsNotOK"), screen);
-                Assert.Contains("switch \"" + S("PasswordProtectionSwitch") + "\" off", screen);
-                Run("check wfchangepasswordactivity_password_switch on");
+                Do("dialog-type " + bad);
+                screen = Do("dialog " + Text("Apply"));
+                Assert.Contains("-- toast: \"" + Text("PasswordRequirementsNotOK"), screen);
+                Assert.Contains("switch \"" + Text("PasswordProtectionSwitch") + "\" off", screen);
+                Do("check wfchangepasswordactivity_password_switch on");
             }
-            Run("dialog-type secret1");
-            Assert.Contains(S("SavePasswordOK"), Run("dialog " + S("Apply")));
-            Run("tap wfchangepasswordactivity_changePasswordButton");
-            Run("dialog-type secret2");
-            Assert.Contains(S("SavePasswordOK"), Run("dialog " + S("Apply")));
+            Do("dialog-type secret1");
+            Assert.Contains(Text("SavePasswordOK"), Do("dialog " + Text("Apply")));
+            Do("tap wfchangepasswordactivity_changePasswordButton");
+            Do("dialog-type secret2");
+            Assert.Contains(Text("SavePasswordOK"), Do("dialog " + Text("Apply")));
 
             Reconnect("SN8010");
-            Assert.Contains("-- dialog: " + S("AccessProtection"), Run("tap " + S("SettingChangePassword")));
-            Run("dialog-type secret1");
-            Assert.Contains(S("LoginFailed"), Run("dialog " + S("Apply")));
-            Run("tap " + S("SettingChangePassword"));
-            Run("dialog-type secret2");
-            Assert.Contains(S("AccessGranted"), Run("dialog " + S("Apply")));
-            Run("tap " + S("SettingChangePassword"));
-            Assert.Contains(S("AccessProtectionRemoved"), Run("check wfchangepasswordactivity_password_switch off"));
+            Assert.Contains("-- dialog: " + Text("AccessProtection"), Do("tap " + Text("SettingChangePassword")));
+            Do("dialog-type secret1");
+            Assert.Contains(Text("LoginFailed"), Do("dialog " + Text("Apply")));
+            Do("tap " + Text("SettingChangePassword"));
+            Do("dialog-type secret2");
+            Assert.Contains(Text("AccessGranted"), Do("dialog " + Text("Apply")));
+            Do("tap " + Text("SettingChangePassword"));
+            Assert.Contains(Text("AccessProtectionRemoved"), Do("check wfchangepasswordactivity_password_switch off"));
             Assert.Equal("0", BTLEDeviceService.CurrentDeviceConfig.GetPropertyValue("PasswordState"));
         }
 
@@ -68,20 +69,20 @@ namespace Bririfen.Tests
         public void ChangeDeviceNameCutsItTo17BytesAndTheDeviceAdvertisesIt()
         {
             SimulatedPD3 device = OpenSettings("SN8011");
-            Assert.Contains("[saveButton] button \"" + S("SaveDeviceName") + "\" (disabled)", Run("tap " + S("ChangeDeviceName")));
+            Assert.Contains("[saveButton] button \"" + Text("SaveDeviceName") + "\" (disabled)", Do("tap " + Text("ChangeDeviceName")));
             Assert.StartsWith("! ", PhoneHost.Run("tap saveButton"));
 
-            string screen = Run("type newDeviceNameEdit Presse-Öl-Straße-7");
-            Assert.Contains("-- toast: \"" + S("DeviceNameMaxLength"), screen);
+            string screen = Do("type newDeviceNameEdit Presse-Öl-Straße-7");
+            Assert.Contains("-- toast: \"" + Text("DeviceNameMaxLength"), screen);
             Assert.Contains("edit \"Presse-Öl-Straß\"", screen);
-            screen = Run("tap saveButton");
-            Assert.Contains(S("SaveDeviceNameOK"), screen);
+            screen = Do("tap saveButton");
+            Assert.Contains(Text("SaveDeviceNameOK"), screen);
             Assert.Contains("[deviceName] \"PD3 | Presse-Öl-Straß\"", screen);
 
             Assert.Equal("WAG_PD3_Presse-Öl-Straß", device.Name);
-            Run("back");
-            Run("back");
-            Run("wait-for \"PD3 | Presse-Öl-Straß\" 5");
+            Do("back");
+            Do("back");
+            Do("wait-for \"PD3 | Presse-Öl-Straß\" 5");
         }
 
         [Fact]
@@ -89,11 +90,11 @@ namespace Bririfen.Tests
         {
             string path = Path.Combine(Home, "press8012.txt");
             OpenSettings("SN8012", "variant=iolink");
-            GrantStorage(Run("tap " + S("SettingSaveDeviceConfig")));
-            Assert.Contains(S("SaveDeviceConfigValuesRead"), Run("tap read_button"));
-            Run("type config_name_edit press8012");
-            Assert.Contains("save press8012.txt", Run("tap save_button"));
-            Assert.Contains(S("SaveDeviceConfigOK"), Run("pick " + path));
+            GrantStorage(Do("tap " + Text("SettingSaveDeviceConfig")));
+            Assert.Contains(Text("SaveDeviceConfigValuesRead"), Do("tap read_button"));
+            Do("type config_name_edit press8012");
+            Assert.Contains("save press8012.txt", Do("tap save_button"));
+            Assert.Contains(Text("SaveDeviceConfigOK"), Do("pick " + path));
 
             DeviceConfig saved = JsonConvert.DeserializeObject<DeviceConfig>(StringConverter.Base64DecodeFromByteArray(File.ReadAllBytes(path)));
             Assert.Equal(("press8012", "pd3", "I"), (saved.ConfigName, saved.DeviceType, saved.DeviceVariant));
@@ -102,7 +103,7 @@ namespace Bririfen.Tests
             Assert.Equal("1500", values.Single(v => v.Uuid == Imax).CurrentRawValue);
 
             string shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "press8012.txt");
-            Assert.Contains("share sheet: " + shared, Run("tap share_button"));
+            Assert.Contains("share sheet: " + shared, Do("tap share_button"));
             Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(shared));
         }
 
@@ -110,24 +111,24 @@ namespace Bririfen.Tests
         public void RestoreConfigurationRefusesOtherDevicesAndWritesAGoodFile()
         {
             OpenSettings("SN8013");
-            GrantStorage(Run("tap " + S("SettingRestoreDeviceConfig")));
+            GrantStorage(Do("tap " + Text("SettingRestoreDeviceConfig")));
             foreach ((string type, string variant, string toast) in new[] { ("pd2", "A", "RestoreDeviceConfigInvalidDeviceType"), ("pd3", "I", "RestoreDeviceConfigInvalidDeviceVariant") })
             {
-                Run("tap step_initial_button1");
-                Assert.Contains(S("RestoreDeviceConfigSelectedFile") + ": " + type + variant + ".txt", Run("pick " + ConfigFile(type, variant, "2000")));
-                string refused = Run("tap step1_button1");
-                Assert.Contains("-- toast: \"" + S(toast), refused);
-                Assert.Contains(S("RestoreDeviceConfigNOK"), refused);
-                Run("back");
-                Run("tap " + S("SettingRestoreDeviceConfig"));
+                Do("tap step_initial_button1");
+                Assert.Contains(Text("RestoreDeviceConfigSelectedFile") + ": " + type + variant + ".txt", Do("pick " + ConfigFile(type, variant, "2000")));
+                string refused = Do("tap step1_button1");
+                Assert.Contains("-- toast: \"" + Text(toast), refused);
+                Assert.Contains(Text("RestoreDeviceConfigNOK"), refused);
+                Do("back");
+                Do("tap " + Text("SettingRestoreDeviceConfig"));
             }
-            Run("tap step_initial_button1");
-            Run("pick " + ConfigFile("pd3", "A", "2000"));
-            Assert.Contains(S("RestoreDeviceConfigOK"), Run("tap step1_button1"));
+            Do("tap step_initial_button1");
+            Do("pick " + ConfigFile("pd3", "A", "2000"));
+            Assert.Contains(Text("RestoreDeviceConfigOK"), Do("tap step1_button1"));
 
-            Run("back");
-            Run("menu " + S("NavParameter"));
-            Run("tap buttonOutput");
+            Do("back");
+            Do("menu " + Text("NavParameter"));
+            Do("tap buttonOutput");
             Assert.Equal("2000", BTLEDeviceService.CurrentDeviceConfig.GetGATTDefinition(Imax).CurrentRawValue);
         }
 
@@ -135,12 +136,12 @@ namespace Bririfen.Tests
         public void SetSwitchShowsAndSavesTheDevicesAdvertisingInterval()
         {
             OpenSettings("SN8014");
-            Assert.Contains("(o) 0:" + S("SwitchIsOff"), Run("tap " + S("SettingSetSwitch")));
-            Run("select spinner 11");
-            Assert.Contains(S("SettingsSavedOK"), Run("tap btn_save"));
+            Assert.Contains("(o) 0:" + Text("SwitchIsOff"), Do("tap " + Text("SettingSetSwitch")));
+            Do("select spinner 11");
+            Assert.Contains(Text("SettingsSavedOK"), Do("tap btn_save"));
 
             Reconnect("SN8014");
-            Assert.Contains("(o) 11:10 " + S("Minutes"), Run("tap " + S("SettingSetSwitch")));
+            Assert.Contains("(o) 11:10 " + Text("Minutes"), Do("tap " + Text("SettingSetSwitch")));
             Assert.Equal("600", BTLEDeviceService.CurrentDeviceConfig.GetPropertyValue("System"));
         }
 
@@ -149,60 +150,60 @@ namespace Bririfen.Tests
         {
             OpenSettings("SN8017");
             Assert.True(await BTLEDeviceService.CurrentDeviceConfig.WriteValueAsync(BTLEDeviceService.CurrentDeviceConfig.GetGATTDefinition(Imax), "2000"));
-            Run("tap " + S("FactorySettings"));
-            Assert.Contains(S("FactorySettingsInfo"), Run("tap factorysettingbutton"));
-            Run("dialog " + S("OK"));
+            Do("tap " + Text("FactorySettings"));
+            Assert.Contains(Text("FactorySettingsInfo"), Do("tap factorysettingbutton"));
+            Do("dialog " + Text("OK"));
 
-            Assert.Contains("[device_status] \"" + S("DeviceStateActive") + "\"", Run("back"));
+            Assert.Contains("[device_status] \"" + Text("DeviceStateActive") + "\"", Do("back"));
             Assert.Equal("1500", BTLEDeviceService.CurrentDeviceConfig.GetGATTDefinition(Imax).CurrentRawValue);
-            Assert.Contains("[deviceEnabled] \"" + S("DeviceEnabledConditionOn") + "\"", Run("menu " + S("NavParameter")));
+            Assert.Contains("[deviceEnabled] \"" + Text("DeviceEnabledConditionOn") + "\"", Do("menu " + Text("NavParameter")));
         }
 
         // a PD3 is switched on, the user connects to it, disables it (settings can be changed only then) and opens the Settings tab
         private SimulatedPD3 OpenSettings(string serial, params string[] settings)
         {
             PhoneHost.Start(Home);
-            if (PhoneHost.Screen.Contains("-- dialog: " + S("AboutPrivacy")))
+            if (PhoneHost.Screen.Contains("-- dialog: " + Text("AboutPrivacy")))
             {
-                Run("dialog " + S("AboutPrivacyButtonPos"));
+                Do("dialog " + Text("AboutPrivacyButtonPos"));
             }
             SimulatedPD3 device = BleSimulation.Add("WAG_PD3_" + serial, settings);
             added.Add("WAG_PD3_" + serial);
-            if (Run("menu " + S("NavDeviceConfig")).Contains(S("AndroidRightsExplanation")))
+            if (Do("menu " + Text("NavDeviceConfig")).Contains(Text("AndroidRightsExplanation")))
             {
-                Run("dialog " + S("OK"));
-                Run("allow");
+                Do("dialog " + Text("OK"));
+                Do("allow");
             }
             Connect(serial);
-            Run("menu " + S("NavParameter"));
-            Run("tap deviceEnabledContainer");
-            Run("dialog " + S("DeviceEnabledConditionOff"));
-            Assert.Contains("[device_status] \"" + S("DeviceStateDisabled") + "\"", Run("menu " + S("NavSettings")));
+            Do("menu " + Text("NavParameter"));
+            Do("tap deviceEnabledContainer");
+            Do("dialog " + Text("DeviceEnabledConditionOff"));
+            Assert.Contains("[device_status] \"" + Text("DeviceStateDisabled") + "\"", Do("menu " + Text("NavSettings")));
             return device;
         }
 
         // back to the scan list (disconnects) and connect again
         private static void Reconnect(string serial)
         {
-            Run("back");
-            Run("back");
+            Do("back");
+            Do("back");
             Connect(serial);
-            Run("menu " + S("NavSettings"));
+            Do("menu " + Text("NavSettings"));
         }
 
         private static void Connect(string serial)
         {
-            Run("wait-for " + serial + " 5");
-            Run("tap " + serial);
-            Run("wait-for WFTabActivity 10");
+            Do("wait-for " + serial + " 5");
+            Do("tap " + serial);
+            Do("wait-for WFTabActivity 10");
         }
 
         private static void GrantStorage(string screen)
         {
-            if (screen.Contains(S("AndroidRightsExplanationStorage")))
+            if (screen.Contains(Text("AndroidRightsExplanationStorage")))
             {
-                Run("dialog " + S("OK"));
-                Run("allow");
+                Do("dialog " + Text("OK"));
+                Do("allow");
             }
         }
 
@@ -215,17 +216,5 @@ namespace Bririfen.Tests
             return path;
         }
 
-        private static string Run(string command)
-        {
-            string screen = PhoneHost.Run(command);
-            Assert.Null(PhoneHost.Crash);
-            Assert.False(screen.StartsWith("! ", StringComparison.Ordinal), command + ": " + screen);
-            return screen;
-        }
-
-        private static string S(string key)
-        {
-            return LocalizedString.GetString(key);
-        }
     }
 }
