@@ -434,7 +434,7 @@ namespace Bririfen.Tests
             File.WriteAllText(stopFile, string.Empty);
             try
             {
-                await ServerOffersFirmware(false);
+                await NewsServerStoppedTests.WaitForServerAsync(false);
                 using (DeviceJobsTests test = new DeviceJobsTests())
                 {
                     Assert.Equal("1.3.0", DeviceJobsTests.UpdateFirmwareAndConnect(test, "WAG_PD3_SN7302"));
@@ -443,15 +443,7 @@ namespace Bririfen.Tests
             finally
             {
                 File.Delete(stopFile);
-                await ServerOffersFirmware(true);
-            }
-        }
-
-        private static async Task ServerOffersFirmware(bool offers)
-        {
-            for (int i = 0; i < 150 && (await new UpdateService().GetUpdateInfos("pd3", UpdateService.UpdateType.Firmware) != null) != offers; i++)
-            {
-                await Task.Delay(200);
+                await NewsServerStoppedTests.WaitForServerAsync(true);
             }
         }
     }
