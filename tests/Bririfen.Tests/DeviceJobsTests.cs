@@ -429,22 +429,14 @@ namespace Bririfen.Tests
         [Fact]
         public async Task TooOldFirmwareIsUpdatedFromTheAppsAssetsWhenTheServerHasNone()
         {
-            string stopFile = Environment.GetEnvironmentVariable("BRIRIFEN_SERVER_STOP_FILE");
-            Assert.False(stopFile == null, "run the tests with stubs/Server/run-with-server.sh");
-            File.WriteAllText(stopFile, string.Empty);
-            try
+            await NewsServerStoppedTests.WithServerStoppedAsync(() =>
             {
-                await NewsServerStoppedTests.WaitForServerAsync(false);
                 using (DeviceJobsTests test = new DeviceJobsTests())
                 {
                     Assert.Equal("1.3.0", DeviceJobsTests.UpdateFirmwareAndConnect(test, "WAG_PD3_SN7302"));
                 }
-            }
-            finally
-            {
-                File.Delete(stopFile);
-                await NewsServerStoppedTests.WaitForServerAsync(true);
-            }
+                return Task.CompletedTask;
+            });
         }
     }
 }

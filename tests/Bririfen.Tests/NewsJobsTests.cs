@@ -117,24 +117,15 @@ namespace Bririfen.Tests
         [Fact]
         public async Task NewsList_WithTheServerStopped_ShowsTheErrorAndTheNoInternetText()
         {
-            string stopFile = Environment.GetEnvironmentVariable("BRIRIFEN_SERVER_STOP_FILE");
-            Assert.False(stopFile == null, "run the tests with stubs/Server/run-with-server.sh");
-            File.WriteAllText(stopFile, string.Empty);
-            try
+            await NewsServerStoppedTests.WithServerStoppedAsync(async () =>
             {
-                await NewsServerStoppedTests.WaitForServerAsync(false);
                 await NewsJobsTests.StartWithoutNewsAsync("en");
 
                 Assert.True(NewsJobsTests.RunUntil("back", LocalizedString.GetString("NewsNeedInternet")));
                 Assert.DoesNotContain("list (", PhoneHost.Run("screen"));
                 Assert.True(NewsJobsTests.RunUntil("menu " + LocalizedString.GetString("RefreshWAGNews"), "-- toast: \"" + LocalizedString.GetString("NewsError") + "\""));
                 Assert.Null(PhoneHost.Crash);
-            }
-            finally
-            {
-                File.Delete(stopFile);
-                await NewsServerStoppedTests.WaitForServerAsync(true);
-            }
+            });
         }
     }
 }

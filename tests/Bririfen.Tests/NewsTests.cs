@@ -139,6 +139,24 @@ namespace Bririfen.Tests
     [Collection("ServerStopped")]
     public class NewsServerStoppedTests
     {
+        // runs the steps while the server is stopped (the stop file of run-with-server.sh), then starts it again
+        internal static async Task WithServerStoppedAsync(Func<Task> steps)
+        {
+            string stopFile = Environment.GetEnvironmentVariable("BRIRIFEN_SERVER_STOP_FILE");
+            Assert.False(stopFile == null, "run the tests with stubs/Server/run-with-server.sh");
+            File.WriteAllText(stopFile, string.Empty);
+            try
+            {
+                await WaitForServerAsync(false);
+                await steps();
+            }
+            finally
+            {
+                File.Delete(stopFile);
+                await WaitForServerAsync(true);
+            }
+        }
+
         internal static async Task WaitForServerAsync(bool running)
         {
             using (HttpClient client = new HttpClient())
@@ -172,8 +190,6 @@ namespace Bririfen.Tests
         [InlineData(false, ENewsState.Unknown)]
         public async Task GetNewsAsync_WithTheServerStopped_SetsTheErrorStateWhenAsked(bool forceRefresh, ENewsState expected)
         {
-            string stopFile = Environment.GetEnvironmentVariable("BRIRIFEN_SERVER_STOP_FILE");
-            Assert.False(stopFile == null, "run the tests with stubs/Server/run-with-server.sh");
             WFApplicationState.CurrentCulture = "en";
             new AppRepository().InitDatabase();
             using (WFNewsViewModel viewModel = new WFNewsViewModel())
@@ -181,22 +197,15 @@ namespace Bririfen.Tests
                 await NewsTests.GetNewsAsync(viewModel, false);
             }
             WFApplicationState.NewsUpdateChecked = false;
-            File.WriteAllText(stopFile, string.Empty);
-            try
+            await WithServerStoppedAsync(async () =>
             {
-                await WaitForServerAsync(false);
                 using (WFNewsViewModel viewModel = new WFNewsViewModel())
                 {
                     await NewsTests.GetNewsAsync(viewModel, forceRefresh);
                     Assert.Equal(expected, viewModel.NewsState);
                     Assert.Equal(forceRefresh, viewModel.NewsList.Count == 0);
                 }
-            }
-            finally
-            {
-                File.Delete(stopFile);
-                await WaitForServerAsync(true);
-            }
+            });
         }
     }
 }
