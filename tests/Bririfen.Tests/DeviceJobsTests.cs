@@ -348,7 +348,7 @@ namespace Bririfen.Tests
         }
 
         // taps the listed device (starting the scan again if it stopped before finding it) and waits for the device tabs
-        private static string Connect(string serial)
+        internal static string Connect(string serial)
         {
             if (PhoneHost.Run("wait-for PD3 | " + serial + " 5").StartsWith("! ", StringComparison.Ordinal))
             {
@@ -414,7 +414,7 @@ namespace Bririfen.Tests
         }
 
         // the value next to the label in a list
-        private static string Value(string screen, string label)
+        internal static string Value(string screen, string label)
         {
             string start = "- \"" + label + "\" | \"";
             string line = Lines(screen).First(l => l.StartsWith(start, StringComparison.Ordinal));

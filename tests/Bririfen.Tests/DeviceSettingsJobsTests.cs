@@ -159,6 +159,56 @@ namespace Bririfen.Tests
             Assert.Contains("[deviceEnabled] \"" + Text("DeviceEnabledConditionOn") + "\"", Do("menu " + Text("NavParameter")));
         }
 
+        [Fact]
+        public void SoftwareUpdateInstallsTheNewestAndAsksForTheAccessCodeOfOneThatNeedsIt()
+        {
+            OpenSettings("SN8015", "software=1.3.0");
+            Do("tap " + Text("SettingSoftwareUpdate"));
+            Assert.Contains("\"" + Text("UpdatesFound") + " (" + Text("Version") + " 1.4.0)\"", Do("wait-for " + Text("InstallUpdate") + " 5"));
+            Assert.Contains(Text("DeviceConnectionLost"), Do("tap " + Text("InstallUpdate")));
+            Assert.Equal("1.4.0", Value(Connect("SN8015"), Text("CharSoftware")));
+
+            // 1.5.0 needs an access code: a wrong one finds nothing, the right one offers the update
+            foreach (string code in new[] { "PD3-1234", "PD3-1500" })
+            {
+                Do("menu " + Text("NavSettings"));
+                Do("tap " + Text("SettingSoftwareUpdate"));
+                Assert.Contains(Text("NoUpdatesFound"), Do("wait-for " + Text("AccessCodeValidate") + " 5"));
+                Do("type wfsoftwareupdateactivity_accesscodeedit " + code);
+                Do("tap " + Text("AccessCodeValidate"));
+                string screen = Do("wait 1.5");
+                Assert.DoesNotContain(Text("AccessCodeValidate"), screen);
+                Assert.Equal(code == "PD3-1500", screen.Contains(" (" + Text("Version") + " 1.5.0)\""));
+                Assert.NotEqual(code == "PD3-1500", screen.Contains(Text("NoUpdatesFound")));
+                Do(code == "PD3-1500" ? "tap " + Text("InstallUpdate") : "back");
+            }
+            Assert.Equal("1.5.0", Value(Connect("SN8015"), Text("CharSoftware")));
+
+            Do("menu " + Text("NavSettings"));
+            Do("tap " + Text("SettingSoftwareUpdate"));
+            Assert.DoesNotContain(Text("AccessCodeValidate"), Do("wait-for " + Text("NoUpdatesFound") + " 5"));
+        }
+
+        [Fact]
+        public void FirmwareUpdatePutsTheDeviceInOTAModeAndUploadsTheNewFirmware()
+        {
+            OpenSettings("SN8016");
+            Do("tap " + Text("SettingFirmwareUpdate"));
+            Assert.Contains("\"" + Text("UpdatesFound") + " (" + Text("Version") + " 1.3.1)\"", Do("wait-for " + Text("InstallUpdate") + " 5"));
+            Assert.Contains("\"Update ! PD3 | 1.3.0\"", Do("tap " + Text("InstallUpdate")));
+            // the apploader's upload with its progress, the reconnect to the device in OTA mode, the application's upload, then OK
+            foreach (string shown in new[] { "80.0 %", Text("InstallingUpdates") + "\" 1%", "80.0 %", "✓ OK" })
+            {
+                Do("wait-for " + shown + " 15");
+            }
+            Do("wait 2.5");
+            Assert.Equal("1.3.1", Value(Connect("SN8016"), Text("CharFirmware")));
+
+            Do("menu " + Text("NavSettings"));
+            Do("tap " + Text("SettingFirmwareUpdate"));
+            Do("wait-for " + Text("NoUpdatesFound") + " 5");
+        }
+
         // a PD3 is switched on, the user connects to it, disables it (settings can be changed only then) and opens the Settings tab
         private SimulatedPD3 OpenSettings(string serial, params string[] settings)
         {
@@ -189,13 +239,6 @@ namespace Bririfen.Tests
             Do("back");
             Connect(serial);
             Do("menu " + Text("NavSettings"));
-        }
-
-        private static void Connect(string serial)
-        {
-            Do("wait-for " + serial + " 5");
-            Do("tap " + serial);
-            Do("wait-for WFTabActivity 10");
         }
 
         private static void GrantStorage(string screen)
