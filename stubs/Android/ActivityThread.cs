@@ -708,6 +708,12 @@ namespace Android.App
                     {
                         return "no file " + fullPath;
                     }
+                    // the picker offers only files of the content types it was asked for
+                    string type = Path.GetExtension(fullPath).ToLowerInvariant() == ".txt" ? "text/plain" : "application/octet-stream";
+                    if (!Other.Intent.MimeType.Split(',').Any(t => t == "*/*" || t == type || (t.EndsWith("/*") && type.StartsWith(t.TrimEnd('*')))))
+                    {
+                        return "the picker does not offer " + fullPath + " (" + type + ")";
+                    }
                     CloseOtherApp(Result.Ok, null, fullPath);
                     return null;
                 }

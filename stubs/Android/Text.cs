@@ -97,9 +97,9 @@ namespace Android.Text
         {
         }
 
-        public URLSpan[] GetSpans(int start, int end, Class kind)
+        public Java.Lang.Object[] GetSpans(int start, int end, Class kind)
         {
-            return spans.Where(s => kind.Type.IsInstanceOfType(s.What) && s.Start < end && s.End > start).Select(s => s.What).OfType<URLSpan>().ToArray();
+            return spans.Where(s => kind.Type.IsInstanceOfType(s.What) && s.Start < end && s.End > start).Select(s => (Java.Lang.Object)s.What).ToArray();
         }
 
         public int GetSpanStart(Java.Lang.Object what)

@@ -42,10 +42,13 @@ namespace Bririfen.Tests
         {
             SimulatedPD3 first = Add("WAG_PD3_SN7101");
             SimulatedPD3 second = Add("WAG_PD3_Press7102");
+            Add("OTA_PD3");
             OpenScan();
 
             string screen = Do("wait-for PD3 | SN7101 5");
             screen = screen.Contains("Press7102") ? screen : Do("wait-for PD3 | Press7102 5");
+            // a name without type and serial after its prefix is listed as it is
+            Assert.Contains("- \"OTA_PD3\" | \"", Do("wait-for OTA_PD3 5"));
             Assert.Contains("- \"PD3 | SN7101\" | \"" + Address(first) + "\" (tap)", screen);
             Assert.Contains("- \"PD3 | Press7102\" | \"" + Address(second) + "\" (tap)", screen);
             Assert.Contains("button \"" + Text("StopScan") + "\"", screen);

@@ -165,6 +165,7 @@ namespace Bririfen.Tests
             OpenSettings("SN8015", "software=1.3.0");
             Do("tap " + Text("SettingSoftwareUpdate"));
             Assert.Contains("\"" + Text("UpdatesFound") + " (" + Text("Version") + " 1.4.0)\"", Do("wait-for " + Text("InstallUpdate") + " 5"));
+            Assert.Contains("[wfsoftwareupdateactivity_noktext] \"" + Text("UpdateError") + "\"", InstallWithTheDownloadUnwritable("1_4_0_GESO_A.bin"));
             Assert.Contains(Text("DeviceConnectionLost"), Do("tap " + Text("InstallUpdate")));
             Assert.Equal("1.4.0", Value(Connect("SN8015"), Text("CharSoftware")));
 
@@ -195,6 +196,7 @@ namespace Bririfen.Tests
             OpenSettings("SN8016");
             Do("tap " + Text("SettingFirmwareUpdate"));
             Assert.Contains("\"" + Text("UpdatesFound") + " (" + Text("Version") + " 1.3.1)\"", Do("wait-for " + Text("InstallUpdate") + " 5"));
+            Assert.Contains("[nokText] \"" + Text("UpdateError") + "\"", InstallWithTheDownloadUnwritable("1_3_1_application.gbl"));
             Assert.Contains("\"Update ! PD3 | 1.3.0\"", Do("tap " + Text("InstallUpdate")));
             // the apploader's upload with its progress, the reconnect to the device in OTA mode, the application's upload, then OK
             foreach (string shown in new[] { "80.0 %", Text("InstallingUpdates") + "\" 1%", "80.0 %", "✓ OK" })
@@ -239,6 +241,20 @@ namespace Bririfen.Tests
             Do("back");
             Connect(serial);
             Do("menu " + Text("NavSettings"));
+        }
+
+        // the update's file can't be stored (a folder stands in its place): the error shows and the button stays for another try
+        private static string InstallWithTheDownloadUnwritable(string fileName)
+        {
+            string blocked = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "updates", fileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(blocked));
+            File.Delete(blocked);
+            Directory.CreateDirectory(blocked);
+            string screen = Do("tap " + Text("InstallUpdate"));
+            Directory.Delete(blocked);
+            Assert.Contains("-- toast: \"" + Text("UpdateError"), screen);
+            Assert.Contains("button \"" + Text("InstallUpdate") + "\"", screen);
+            return screen;
         }
 
         private static void GrantStorage(string screen)

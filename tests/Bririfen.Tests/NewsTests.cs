@@ -127,6 +127,22 @@ namespace Bririfen.Tests
             Assert.Equal("https://www.company.example/fileadmin/user_upload/news/pd3-video.png", news.YouTubeThumbnailURL);
             Assert.InRange((DateTime.Now - news.TimeStampNew).TotalDays, 8d, 11d);
             Assert.Null(unknown);
+
+            // the date where the phone is, in a time zone whose date differs from UTC's at that moment
+            DateTime published = DateTimeOffset.FromUnixTimeMilliseconds(news.UnixTimeStamp).UtcDateTime;
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", published.Hour >= 12 ? "Etc/GMT-14" : "Etc/GMT+12");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.NotEqual(published.Date, published.ToLocalTime().Date);
+                Assert.Equal(published.ToLocalTime().Date, news.TimeStampNew);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 

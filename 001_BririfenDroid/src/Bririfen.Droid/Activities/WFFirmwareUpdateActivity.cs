@@ -182,6 +182,11 @@ namespace Bririfen.Droid.Activities
             {
                 nokContainer.Visibility = ViewStates.Visible;
             }
+            if (state == EFirmwareUpdateState.UPDATEFAILED)
+            {
+                nokContainer.Visibility = ViewStates.Visible;
+                updateButton.Visibility = ViewStates.Visible;
+            }
         }
 
         private async void CheckForUpdates()
@@ -282,6 +287,7 @@ namespace Bririfen.Droid.Activities
             {
                 RunOnUiThread(() =>
                 {
+                    AndHUD.Shared.Dismiss(this);
                     state = EFirmwareUpdateState.UPDATEFAILED;
                     Toaster.ShowToast(LocalizedString.GetString("UpdateError"));
                     RedrawView();

@@ -194,9 +194,9 @@ namespace Bririfen.Droid.Activities
                 BTLEDeviceService.CurrentDeviceConfig.PropertyChanged -= CurrentDeviceConfig_PropertyChanged;
             }
 
-            if (this.deviceEnabled != null)
+            if (this.deviceEnabledContainer != null)
             {
-                this.deviceEnabled.Click -= DeviceEnabled_Click;
+                this.deviceEnabledContainer.Click -= DeviceEnabled_Click;
             }
         }
 

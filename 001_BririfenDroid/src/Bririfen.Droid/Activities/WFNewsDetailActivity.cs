@@ -238,7 +238,7 @@ namespace Bririfen.Droid.Activities
                 var url = u;
                 if (url.ToLower().StartsWith("http://", StringComparison.InvariantCulture))
                 {
-                    url = url.Replace("http://", "https://");
+                    url = "https://" + url.Substring(7);
                 }
                 if (!url.ToLower().StartsWith("https://", StringComparison.InvariantCulture))
                 {
@@ -284,7 +284,7 @@ namespace Bririfen.Droid.Activities
         {
             SpannableStringBuilder strBuilder = new SpannableStringBuilder(Android.Text.Html.FromHtml(html, FromHtmlOptions.ModeLegacy));
 
-            URLSpan[] urls = strBuilder.GetSpans(0, Android.Text.Html.FromHtml(html, FromHtmlOptions.ModeLegacy).Length(), Java.Lang.Class.FromType(typeof(URLSpan)));
+            Java.Lang.Object[] urls = strBuilder.GetSpans(0, Android.Text.Html.FromHtml(html, FromHtmlOptions.ModeLegacy).Length(), Java.Lang.Class.FromType(typeof(URLSpan)));
             foreach (URLSpan span in urls)
             {
                 makeLinkClickable(strBuilder, span);

@@ -48,7 +48,7 @@ namespace Bririfen.Droid.Activities
             this.toolbar.SetBackgroundColor(Android.Graphics.Color.ParseColor("#0D0D0D"));
             this.toolbar.SetTitleTextColor(Android.Graphics.Color.ParseColor("#FFFFFF"));
             this.toolbar.Title = null;
-            string toolbarTitle = ToolbarTitleFormatter.Format(LocalizedString.GetString("SettingChangePassword"));
+            string toolbarTitle = ToolbarTitleFormatter.Format(LocalizedString.GetString("Output"));
             SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(toolbarTitle);
 
             var backarrow = ResourcesCompat.GetDrawable(Resources, Resource.Drawable.arrow_back_24dp, null);

@@ -272,7 +272,7 @@ namespace Bririfen.Droid.Activities
             try
             {
                 doDisconnet = false;
-                FileData fileData = await CrossFilePicker.Current.PickFile(new string[] { "*.txt" });
+                FileData fileData = await CrossFilePicker.Current.PickFile(new string[] { "text/plain" });
                 doDisconnet = true;
 
                 if (fileData != null)

@@ -112,11 +112,22 @@ namespace Bririfen.Droid.Activities
                 // Write the value to device
                 AndHUD.Shared.Show(this, LocalizedString.GetString("FactorySettings"), -1, MaskType.Black);
 
-                var result = await BTLEDeviceService.CurrentDeviceConfig.RestoreFactorySettingsAsync();
+                var result = false;
+                try
+                {
+                    result = await BTLEDeviceService.CurrentDeviceConfig.RestoreFactorySettingsAsync();
+                }
+                catch
+                {
+                }
 
                 this.RunOnUiThread(() =>
                 {
                     AndHUD.Shared.Dismiss(this);
+                    if (!result)
+                    {
+                        Toaster.ShowToast(LocalizedString.GetString("SettingsSavedNOK"), true);
+                    }
                 });
             });
             alertDialog.SetNegativeButton(LocalizedString.GetString("Cancel"), (object senderAlert, DialogClickEventArgs args) =>

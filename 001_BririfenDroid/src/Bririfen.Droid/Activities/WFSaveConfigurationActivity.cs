@@ -468,6 +468,7 @@ namespace Bririfen.Droid.Activities
                     File = new ShareFile(shareFileFullPathName)
                 };
 
+                returnedFromSharing = true;
                 await Xamarin.Essentials.Share.RequestAsync(request);
             }
             catch

@@ -18,6 +18,12 @@ namespace Bririfen.Droid.Activities
 
             SetContentView(Resource.Layout.WFVideo);
             this.videoView = FindViewById<VideoView>(Resource.Id.videoView);
+        }
+
+        // the player is released in OnPause: set the video again each time the screen comes back
+        protected override void OnResume()
+        {
+            base.OnResume();
             this.videoView.SetVideoURI(Android.Net.Uri.Parse(NewsService.Instance().CurrentNewsEntry.YouTubeVideoURL));
             this.videoView.Start();
         }

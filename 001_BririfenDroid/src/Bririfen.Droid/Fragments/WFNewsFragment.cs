@@ -55,6 +55,7 @@ namespace Bririfen.Droid.Fragments
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
             HasOptionsMenu = true;
+            viewModel = viewModel ?? new WFNewsViewModel();
 
             RelativeLayout rootLayout = new RelativeLayout(Activity);
             rootLayout.LayoutParameters = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
@@ -204,6 +205,11 @@ namespace Bririfen.Droid.Fragments
 
             Activity.RunOnUiThread(() =>
             {
+                if (viewModel == null)
+                {
+                    return;
+                }
+
                 if (e.PropertyName == "IsConnected")
                 {
                     if (newsList.Count == 0)

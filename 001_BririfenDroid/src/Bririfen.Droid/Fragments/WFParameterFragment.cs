@@ -171,9 +171,9 @@ namespace Bririfen.Droid.Fragments
             {
                 BTLEDeviceService.CurrentDeviceConfig.PropertyChanged -= CurrentDeviceConfig_PropertyChanged;
             }
-            if (deviceEnabled != null)
+            if (deviceEnabledContainer != null)
             {
-                deviceEnabled.Click -= DeviceEnabled_Click;
+                deviceEnabledContainer.Click -= DeviceEnabled_Click;
             }
         }
 

@@ -387,6 +387,7 @@ namespace Bririfen.Droid.Fragments
                                     await Task.Delay(1000);
                                     ReportProgress(-1);
                                     Toaster.ShowToast(LocalizedString.GetString("NoInternetConnection"), true);
+                                    return;
                                 }
                             }
                             else

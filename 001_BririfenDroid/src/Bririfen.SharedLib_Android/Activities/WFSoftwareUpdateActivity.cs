@@ -182,6 +182,11 @@ namespace Bririfen.Droid.Activities
             {
                 nokContainer.Visibility = ViewStates.Visible;
             }
+            if (state == ESoftwareUpdateState.ShowDownloadFail)
+            {
+                nokContainer.Visibility = ViewStates.Visible;
+                updateButton.Visibility = ViewStates.Visible;
+            }
         }
 
         private async void CheckAccessCode()

@@ -44,8 +44,8 @@ namespace Bririfen.SharedLib.Entities
 
         public void ConvertTimestamp()
         {
-            DateTime utcTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
-            DateTime time = utcTime.AddSeconds(UnixTimeStamp);
+            DateTime utcTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime time = utcTime.AddSeconds(UnixTimeStamp).ToLocalTime();
 
             time = time.AddDays(1).Date;
             TimeStamp = time.ToLocalTime();

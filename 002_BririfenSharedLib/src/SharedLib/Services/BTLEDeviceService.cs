@@ -145,6 +145,7 @@ namespace Bririfen.SharedLib.Services
                     {
                         if (disposable is not null)
                         {
+                            disposable.Dispose();
                             disposable = null;
                         }
 
@@ -164,6 +165,7 @@ namespace Bririfen.SharedLib.Services
                     {
                         if (disposable is not null)
                         {
+                            disposable.Dispose();
                             disposable = null;
                         }
 
@@ -243,7 +245,7 @@ namespace Bririfen.SharedLib.Services
                     foreach (Guid serviceUUID in deviceServicesGuids)
                     {
                         IGattService service = await GetKnownServiceAsync(serviceUUID);
-                        if (service is not null)
+                        if (service is not null && !CurrentDevice.GATTServices.Contains(service))
                         {
                             CurrentDevice.GATTServices.Add(service);
                         }
@@ -284,6 +286,7 @@ namespace Bririfen.SharedLib.Services
                 if (service is not null)
                 {
                     onNext?.Invoke(service);
+                    return null;
                 }
 
                 return CurrentDevice.Device.GetKnownService(serviceUuid).Subscribe(onNext, onError);
@@ -327,6 +330,7 @@ namespace Bririfen.SharedLib.Services
                 if (cachedChara is not null && onNext is not null)
                 {
                     onNext(cachedChara);
+                    return null;
                 }
 
                 List<Guid> guids = new List<Guid> { characteristicUuid };
@@ -612,7 +616,7 @@ namespace Bririfen.SharedLib.Services
                     int totalChunkSize = dataLength;
                     do
                     {
-                        totalChunkSize += padding;
+                        totalChunkSize = dataLength + padding;
                         padding++;
                     } while (totalChunkSize % 4 != 0);
 

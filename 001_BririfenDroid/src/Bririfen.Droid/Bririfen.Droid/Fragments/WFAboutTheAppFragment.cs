@@ -34,6 +34,8 @@ namespace Bririfen.Droid.Fragments
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
+            this.viewModel = this.viewModel ?? new WFAboutTheAppViewModel();
+
             ScrollView scrollview = new ScrollView(this.Activity)
             {
                 LayoutParameters = new FrameLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent)
@@ -145,6 +147,7 @@ namespace Bririfen.Droid.Fragments
             this.openBrowserButton.SetMaxHeight(this.buttonHeight);
             this.openBrowserButton.Click += this.OpenPrivacyButton_Click;
             innerContent.AddView(this.openBrowserButton);
+            this.openPrivacyButton = this.openBrowserButton;
 
             //create spacing below the button
             View viewSpacing = new View(this.Activity);

@@ -116,11 +116,13 @@ namespace Bririfen.Droid.Activities
 					{
 						msgMaxLengthReached = true;
 
+						string newName = newDeviceNameEdit.Text;
 						while (length > 17)
 						{
-							newDeviceNameEdit.Text = newDeviceNameEdit.Text.Substring(0, newDeviceNameEdit.Text.Length - 1);
-							length = System.Text.Encoding.UTF8.GetByteCount(newDeviceNameEdit.Text);
+							newName = newName.Substring(0, newName.Length - 1);
+							length = System.Text.Encoding.UTF8.GetByteCount(newName);
 						}
+						newDeviceNameEdit.Text = newName;
 
 						newDeviceNameEdit.SetSelection(newDeviceNameEdit.Text.Length);
 

@@ -173,6 +173,7 @@ namespace Bririfen.Droid.Activities
       var alertDialog = new AndroidX.AppCompat.App.AlertDialog.Builder(this);
       alertDialog.SetTitle(LocalizedString.GetString("AccessProtection"));
       alertDialog.SetMessage(LocalizedString.GetString("PasswordEnter"));
+      alertDialog.SetOnCancelListener(this);
 
       EditText passwordEditText = new EditText(this);
       passwordEditText.Hint = LocalizedString.GetString("PasswordEnter");
@@ -295,6 +296,7 @@ namespace Bririfen.Droid.Activities
         else
         {
           passwordChangeState = EChangePasswordState.NOK;
+          passwordProtectionSwitch.Checked = passwordState == EPasswordState.Enabled;
         }
 
         RedrawView();

@@ -208,7 +208,14 @@ namespace Bririfen.Droid.Activities
             AndHUD.Shared.Show(this, LocalizedString.GetString("SavingSetting"), maskType: MaskType.Black);
 
             short newValue = advertisingIntervalDict.ElementAt(selectedSetting).Key;
-            bool success = await BTLEDeviceService.CurrentDeviceConfig.SetAdvertisingIntervalAsync(newValue);
+            bool success = false;
+            try
+            {
+                success = await BTLEDeviceService.CurrentDeviceConfig.SetAdvertisingIntervalAsync(newValue);
+            }
+            catch
+            {
+            }
             this.RunOnUiThread(() =>
             {
                 AndHUD.Shared.Dismiss(this);

@@ -23,6 +23,7 @@ namespace Bririfen.SharedLib.ViewModels
 		public override void Dispose()
 		{
 			UnsubscribeFromAdapterStatusChanges();
+			UnsubscribeFromConnectionStatusChanges();
 			base.Dispose();
 		}
 

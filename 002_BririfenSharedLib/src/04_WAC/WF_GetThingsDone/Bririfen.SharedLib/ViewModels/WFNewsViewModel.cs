@@ -110,7 +110,8 @@ namespace Bririfen.SharedLib.ViewModels
 			}
 			catch
 			{
-				
+				NewsState = ENewsState.NewsError;
+				OnPropertyChanged(nameof(NewsState));
 			}
 			finally
             {
@@ -130,6 +131,10 @@ namespace Bririfen.SharedLib.ViewModels
             {
                 IsConnected = true;
                 OnPropertyChanged(nameof(IsConnected));
+            }
+            else
+            {
+                IsConnected = false;
             }
         }
 

@@ -39,6 +39,7 @@ namespace Bririfen.SharedLib.ViewModels
 		{
 			UnsubscribeFromScanResults();
             UnsubscribeFromAdapterStatusChanges();
+            UnsubscribeFromConnectionStatusChanges();
             base.Dispose();
 		}
 
@@ -116,7 +117,7 @@ namespace Bririfen.SharedLib.ViewModels
 
         public void OnError(Exception error)
         {
-         
+            UnsubscribeFromScanResults();
         }
 
 		public void OnNext(IScanResult scanResult)

@@ -29,6 +29,11 @@ namespace Bririfen.SharedLib.Models
             {
                 if (!string.IsNullOrWhiteSpace(Name)) 
                 {
+                    // a name without a type and serial after its prefix is shown as it is
+                    if (Name.ToLower() != "ota" && Name.IndexOf("_", Math.Min(4, Name.Length), StringComparison.InvariantCulture) < 0)
+                    {
+                        return Name;
+                    }
                     if (Name.ToLower().StartsWith("ota_")) 
                     {
                         //OTA_WAG_PD3_SN125469
@@ -72,12 +77,12 @@ namespace Bririfen.SharedLib.Models
                     Name = scanResult.AdvertisementData?.LocalName ?? scanResult.Device.Name;
                     if (Name.ToLower().StartsWith("wag", StringComparison.InvariantCulture))
                     {
-                        var str = Name.Replace("WAG_", string.Empty);
+                        var str = Name.Substring(4);
                         DeviceType = str.Substring(0, str.IndexOf("_", StringComparison.InvariantCulture));
                     }
                     else if (Name.ToLower().StartsWith("ota", StringComparison.InvariantCulture))
                     {
-                        var str = Name.Replace("OTA_", string.Empty);
+                        var str = Name.Substring(4);
                         DeviceType = str.Substring(0, str.IndexOf("_", StringComparison.InvariantCulture));
                     }
                     else
@@ -108,7 +113,7 @@ namespace Bririfen.SharedLib.Models
                     Name = device.Name;
                     if (Name.ToLower().StartsWith("wag", StringComparison.InvariantCulture))
                     {
-                        var str = Name.Replace("WAG_", string.Empty);
+                        var str = Name.Substring(4);
                         DeviceType = str.Substring(0, str.IndexOf("_", StringComparison.InvariantCulture));
                     }
                     else

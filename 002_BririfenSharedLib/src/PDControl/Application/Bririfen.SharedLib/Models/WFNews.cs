@@ -25,10 +25,10 @@ namespace Bririfen.SharedLib.Models
         {
             get
             {
-                DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Local);
+                DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
                 dtDateTime = dtDateTime.AddMilliseconds(UnixTimeStamp);
-                dtDateTime = dtDateTime.Date;
-                return dtDateTime.ToLocalTime();
+                dtDateTime = dtDateTime.ToLocalTime();
+                return dtDateTime.Date;
             }
         }
 
