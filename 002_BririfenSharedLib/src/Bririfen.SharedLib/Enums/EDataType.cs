@@ -5,7 +5,7 @@ namespace Bririfen.SharedLib.Enums
     public enum EDataType
     {
         SignedInt32,
-        UnsingedInt32,
+        UnsignedInt32,
         Byte,
         String,
         Bool,

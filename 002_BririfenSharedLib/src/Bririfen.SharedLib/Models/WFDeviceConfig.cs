@@ -375,7 +375,7 @@ namespace Bririfen.SharedLib.Models
             try
             {
                 IGattCharacteristic characteristic = await BTLEDeviceService.GetKnownCharacteristicAsync(ServiceOf(definition), definition.Uuid);
-                return bytes != null && await BTLEDeviceService.WriteCharacteristicAsyc(bytes, characteristic) != null;
+                return bytes != null && await BTLEDeviceService.WriteCharacteristicAsync(bytes, characteristic) != null;
             }
             catch (Exception)
             {

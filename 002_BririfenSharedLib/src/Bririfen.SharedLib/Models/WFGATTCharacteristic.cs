@@ -119,7 +119,7 @@ namespace Bririfen.SharedLib.Models
             if (data != null)
             {
                 if (IsEncrypted)
-                    data = DecrypedValue(data);
+                    data = DecryptValue(data);
 
 				if (DataType == EDataType.SignedInt32)
 				{
@@ -491,7 +491,7 @@ namespace Bririfen.SharedLib.Models
             return null;
         }
 
-        private byte[] DecrypedValue(byte[] data)
+        private byte[] DecryptValue(byte[] data)
         {
             return null;
         }

@@ -437,7 +437,7 @@ namespace Bririfen.SharedLib.Services
             return null;
         }
 
-        public static async Task<CharacteristicGattResult> WriteCharacteristicAsyc(byte[] bytes, IGattCharacteristic gattCharacteristic)
+        public static async Task<CharacteristicGattResult> WriteCharacteristicAsync(byte[] bytes, IGattCharacteristic gattCharacteristic)
         {
             if (CurrentDevice is not null && CurrentDevice.Device is not null && CurrentDevice.Device.IsConnected())
             {
