@@ -215,9 +215,9 @@ namespace Bririfen.SharedLib.Services
                     }
 
                     CurrentDevice.Device.DiscoverServices().Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(discovery_timeout_in_seconds))).Subscribe(
-                        (IGattService) =>
+                        (service) =>
                         {
-                            CurrentDevice.GATTServices.Add(IGattService);
+                            CurrentDevice.GATTServices.Add(service);
                         },
                         (ex) => {
                             ClearDevice();
@@ -266,9 +266,9 @@ namespace Bririfen.SharedLib.Services
             if (CurrentDevice is not null && CurrentDevice.Device is not null && CurrentDevice.Device.IsConnected())
             {
                 CurrentDevice.Device.GetKnownCharacteristics(serviceGuid, characteristicGuids).Subscribe(
-                (IGattCharacteristic) =>
+                (characteristic) =>
                 {
-                    CurrentDevice.GATTCharacteristics.Add(IGattCharacteristic);
+                    CurrentDevice.GATTCharacteristics.Add(characteristic);
                 },
                 () =>
                 {
@@ -333,10 +333,7 @@ namespace Bririfen.SharedLib.Services
                     return null;
                 }
 
-                List<Guid> guids = new List<Guid> { characteristicUuid };
-                IObservable<IGattCharacteristic> charaObservable = CurrentDevice.Device.GetKnownCharacteristics(serviceUuid, guids.ToArray());
-
-                return charaObservable.Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(discovery_timeout_in_seconds))).Subscribe(onNext, onError);
+                return CurrentDevice.Device.GetKnownCharacteristics(serviceUuid, new[] { characteristicUuid }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(discovery_timeout_in_seconds))).Subscribe(onNext, onError);
             }
 
             return null;
@@ -353,10 +350,7 @@ namespace Bririfen.SharedLib.Services
                     return cachedChara;
                 }
 
-                List<Guid> guids = new List<Guid> { characteristicUuid };
-                IObservable<IGattCharacteristic> charaObservable = CurrentDevice.Device.GetKnownCharacteristics(serviceUuid, guids.ToArray());
-
-                IGattCharacteristic chara = await charaObservable.Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(discovery_timeout_in_seconds)));
+                IGattCharacteristic chara = await CurrentDevice.Device.GetKnownCharacteristics(serviceUuid, new[] { characteristicUuid }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(discovery_timeout_in_seconds)));
                 CurrentDevice.GATTCharacteristics.Add(chara);
 
                 return chara;
@@ -383,8 +377,7 @@ namespace Bririfen.SharedLib.Services
             {
                 if (gattCharacteristic.IsNotifying)
                 {
-                    CharacteristicGattResult chara = await gattCharacteristic.DisableNotifications();
-                    return chara;
+                    return await gattCharacteristic.DisableNotifications();
                 }
             }
 
@@ -412,8 +405,7 @@ namespace Bririfen.SharedLib.Services
                 {
                     try
                     {
-                        CharacteristicGattResult chara = await gattCharacteristic.Read().Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
-                        return chara;
+                        return await gattCharacteristic.Read().Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
                     }
                     catch (Exception)
                     {
@@ -441,11 +433,9 @@ namespace Bririfen.SharedLib.Services
         {
             if (CurrentDevice is not null && CurrentDevice.Device is not null && CurrentDevice.Device.IsConnected())
             {
-                CharacteristicGattResult chara;
                 if (gattCharacteristic.CanWrite())
                 {
-                    chara = await gattCharacteristic.Write(bytes).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
-                    return chara;
+                    return await gattCharacteristic.Write(bytes).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
                 }
             }
 
@@ -499,14 +489,12 @@ namespace Bririfen.SharedLib.Services
                 WFApplicationState.ApplicationFile = applicationFile;
                 WFApplicationState.OTADeviceUuid = CurrentDevice.Device.Uuid;
 
-                Guid deviceUUID = CurrentDevice.Device.Uuid;
-
                 if (otaUpdateRetry)
                 {
                     return true;
                 }
 
-                return (await InitDFUModeAsync());
+                return await InitDFUModeAsync();
             }
             catch
             {
@@ -531,7 +519,7 @@ namespace Bririfen.SharedLib.Services
             // write 1 byte to the command characteristic
             try
             {
-                CharacteristicGattResult result = await gattChara.Write(new byte[] { commandPrepare }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                await gattChara.Write(new byte[] { commandPrepare }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
 
                 return true;
             }
@@ -552,7 +540,7 @@ namespace Bririfen.SharedLib.Services
             // write 1 byte to the command characteristic                
             try
             {
-                CharacteristicGattResult result = await gattChara.Write(new byte[] { commandBegin }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                await gattChara.Write(new byte[] { commandBegin }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
             }
             catch
             {
@@ -657,7 +645,7 @@ namespace Bririfen.SharedLib.Services
             {
                 try
                 {
-                    CharacteristicGattResult result = await gattChara.Write(chunks.ElementAt(i)).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                    await gattChara.Write(chunks.ElementAt(i)).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
                     if ((i % 10) == 0)
                     {
                         reportProgress.ReportProgress(i * (1.0f / chunks.Count));
@@ -684,7 +672,7 @@ namespace Bririfen.SharedLib.Services
 
             try
             {
-                CharacteristicGattResult result = await gattChara.Write(new byte[] { commandEndUpgrade }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                await gattChara.Write(new byte[] { commandEndUpgrade }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
             }
             catch (Exception)
             {
@@ -761,7 +749,7 @@ namespace Bririfen.SharedLib.Services
             // write 1 byte to the command characteristic
             try
             {
-                CharacteristicGattResult response = await gattChara.Write(new byte[] { commandErase }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                await gattChara.Write(new byte[] { commandErase }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
             }
             catch (Exception)
             {
@@ -774,11 +762,11 @@ namespace Bririfen.SharedLib.Services
             {
                 if (UseBin4SWUpdate)
                 {
-                    CharacteristicGattResult response = await gattChara.Write(new byte[] { 0xF2, 0x00 } ).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                    await gattChara.Write(new byte[] { 0xF2, 0x00 } ).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
                 }
                 else
                 {
-                    CharacteristicGattResult response = await gattChara.Write(new byte[] { 0xF2, 0x01 } ).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                    await gattChara.Write(new byte[] { 0xF2, 0x01 } ).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
                 }
             }
             catch (Exception)
@@ -812,7 +800,7 @@ namespace Bririfen.SharedLib.Services
                     // then add prefix
                     chunkWithCommunicationHeader[0] = 0xF3;
 
-                    CharacteristicGattResult response = await gattChara.Write(chunkWithCommunicationHeader).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                    await gattChara.Write(chunkWithCommunicationHeader).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
 
                     reportProgress.ReportProgress(i * (1.0f / chunks.Count));
                 }
@@ -826,7 +814,7 @@ namespace Bririfen.SharedLib.Services
             // commit / close connection
             try
             {
-                CharacteristicGattResult response = await gattChara.Write(new byte[] { 0xF5 }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                await gattChara.Write(new byte[] { 0xF5 }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
             }
             catch (Exception)
             {
@@ -848,22 +836,16 @@ namespace Bririfen.SharedLib.Services
             {
                 byte[] fileContent = updater.GetFileAsByteArray(fileName);
 
-                int BinOffset = 0;
-                while (BinOffset < fileContent.Length)
+                int binOffset = 0;
+                while (binOffset < fileContent.Length)
                 {
-                    byte[] size =
-                    {
-                        fileContent[BinOffset],
-                        fileContent[BinOffset + 1]
-                    };
-
-                    int packetLength = fileContent[BinOffset] << 8 | fileContent[BinOffset + 1];
+                    int packetLength = fileContent[binOffset] << 8 | fileContent[binOffset + 1];
 
                     byte[] data = new byte[packetLength + 2];
 
-                    Buffer.BlockCopy(fileContent, BinOffset, data, 0, packetLength + 2);
+                    Buffer.BlockCopy(fileContent, binOffset, data, 0, packetLength + 2);
 
-                    BinOffset += packetLength + 2;
+                    binOffset += packetLength + 2;
 
                     chunks.Add(data);
                 }
@@ -918,7 +900,7 @@ namespace Bririfen.SharedLib.Services
             // write 1 byte to the command characteristic
             try
             {
-                CharacteristicGattResult response = await gattChara.Write(new byte[] { commandRestore }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
+                await gattChara.Write(new byte[] { commandRestore }).Timeout(new DateTimeOffset(DateTime.UtcNow.AddSeconds(read_write_timeout_in_seconds)));
             }
             catch (Exception)
             {
