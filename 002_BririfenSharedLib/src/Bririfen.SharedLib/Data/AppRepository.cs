@@ -84,9 +84,7 @@ namespace Bririfen.SharedLib.Data
             {
                 using (var conn = new SQLiteConnection(pathToDatabase))
                 {
-                    var rtn = conn.Table<News>().Where(n => n.Language == language && n.TimeStamp >= dateSince).OrderByDescending(n => n.TimeStamp).ToList();
-
-                    return rtn;
+                    return conn.Table<News>().Where(n => n.Language == language && n.TimeStamp >= dateSince).OrderByDescending(n => n.TimeStamp).ToList();
                 }
             }
             catch (Exception e)
@@ -101,9 +99,7 @@ namespace Bririfen.SharedLib.Data
             {
                 using (var conn = new SQLiteConnection(pathToDatabase))
                 {
-                    var rtn = conn.Table<News>().OrderByDescending(n => n.TimeStamp).Take(10).ToList().Count(n => n.IsRead == false);
-
-                    return rtn;
+                    return conn.Table<News>().OrderByDescending(n => n.TimeStamp).Take(10).ToList().Count(n => n.IsRead == false);
                 }
             }
             catch (Exception e)
@@ -176,8 +172,7 @@ namespace Bririfen.SharedLib.Data
             {
                 using (var conn = new SQLiteConnection(pathToDatabase))
                 {
-                    var rtn = conn.Table<DeviceConfig>().Where(d => d.DeviceType == deviceType).OrderByDescending(n => n.ConfigName).ToList();
-                    return rtn;
+                    return conn.Table<DeviceConfig>().Where(d => d.DeviceType == deviceType).OrderByDescending(n => n.ConfigName).ToList();
                 }
             }
             catch (Exception e)
@@ -192,8 +187,7 @@ namespace Bririfen.SharedLib.Data
             {
                 using (var conn = new SQLiteConnection(pathToDatabase))
                 {
-                    var rtn = conn.Table<DeviceConfig>().FirstOrDefault(d => d.ConfigName.ToLower() == configName.ToLower() && d.DeviceType == deviceType);
-                    return rtn;
+                    return conn.Table<DeviceConfig>().FirstOrDefault(d => d.ConfigName.ToLower() == configName.ToLower() && d.DeviceType == deviceType);
                 }
             }
             catch (Exception e)
@@ -261,8 +255,7 @@ namespace Bririfen.SharedLib.Data
             {
                 using (var conn = new SQLiteConnection(pathToDatabase))
                 {
-                    var rtn = conn.Table<DeviceAccess>().FirstOrDefault(d => d.DeviceToken == deviceToken);
-                    return rtn;
+                    return conn.Table<DeviceAccess>().FirstOrDefault(d => d.DeviceToken == deviceToken);
                 }
             }
             catch (Exception e)
