@@ -55,13 +55,13 @@ namespace Bririfen.SharedLib.ViewModels
 				}
                 if ((NewsList.Count == 0 || !WFApplicationState.NewsUpdateChecked) || forceRefresh)
                 {
-                    DateTime last_news_update = DateTime.UtcNow.AddDays(-180d);
-                    string last_news_update_	= repository.GetSettings().GetAppSetting("LAST_NEWS_UPDATE");
-                    if (!string.IsNullOrWhiteSpace(last_news_update_) && NewsList.Count > 0)
+                    DateTime lastNewsUpdate = DateTime.UtcNow.AddDays(-180d);
+                    string lastNewsUpdateSetting = repository.GetSettings().GetAppSetting(Settings.LAST_NEWS_UPDATE);
+                    if (!string.IsNullOrWhiteSpace(lastNewsUpdateSetting) && NewsList.Count > 0)
                     {
-                        last_news_update = DateTime.FromFileTimeUtc(long.Parse(last_news_update_));
+                        lastNewsUpdate = DateTime.FromFileTimeUtc(long.Parse(lastNewsUpdateSetting));
                     }
-                    List<News> getNews = await NewsService.Instance().GetNewsSinceAsync(last_news_update);
+                    List<News> getNews = await NewsService.Instance().GetNewsSinceAsync(lastNewsUpdate);
                     if (getNews != null)
                     {
 						WFApplicationState.NewsUpdateChecked = true;
@@ -88,7 +88,7 @@ namespace Bririfen.SharedLib.ViewModels
 									NewsList.Insert(0, r);
 								}
 							});
-							await repository.UpdateSettingsAsync("LAST_NEWS_UPDATE", DateTime.UtcNow.ToFileTimeUtc().ToString());
+							await repository.UpdateSettingsAsync(Settings.LAST_NEWS_UPDATE, DateTime.UtcNow.ToFileTimeUtc().ToString());
 							OnPropertyChanged(nameof(NewsList));
                             NewsState = ENewsState.WeGotNews;
                             OnPropertyChanged(nameof(NewsState));
