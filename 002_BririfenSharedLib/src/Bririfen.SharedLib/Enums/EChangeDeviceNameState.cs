@@ -5,6 +5,6 @@ namespace Bririfen.SharedLib.Enums
         Entering
         , Changing
         , ErrorNewNameCannotSet
-        , NewScriptAvailableSuccess
+        , Success
     }
 }

@@ -190,7 +190,7 @@ namespace Bririfen.Droid.Activities
 				nokContainer.Visibility = ViewStates.Visible;
 			}
 
-			if (state == SharedLib.Enums.EChangeDeviceNameState.NewScriptAvailableSuccess)
+			if (state == SharedLib.Enums.EChangeDeviceNameState.Success)
 			{
 				okContainer.Visibility = ViewStates.Visible;
 			}
@@ -213,7 +213,7 @@ namespace Bririfen.Droid.Activities
 
 				if (success)
 				{
-					state = SharedLib.Enums.EChangeDeviceNameState.NewScriptAvailableSuccess;
+					state = SharedLib.Enums.EChangeDeviceNameState.Success;
 
 					// Update DisplayName on TopBar
 					SharedLib.Services.BTLEDeviceService.CurrentDevice.Name = newDeviceName;
