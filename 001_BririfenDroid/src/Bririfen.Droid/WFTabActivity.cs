@@ -41,7 +41,7 @@ namespace Bririfen.Droid
 
         List<WFNavigationItem> navigationItems;
         WFConfigViewModel viewModel;
-        private bool doDisconnet = true;
+        private bool doDisconnect = true;
         private bool backToDeviceListInitiated = false;
 
         protected override void OnCreate(Bundle bundle)
@@ -144,7 +144,7 @@ namespace Bririfen.Droid
         protected override void OnResume()
         {
             base.OnResume();
-            doDisconnet = true;
+            doDisconnect = true;
             // Seit Android 10 wird bei Zugriff auf CurrentDevice.Device (Geräteeigenschaft) die App geschlossen obwohl Exception Handling eingebaut ist
             // Nun wird überprüft ob das Device noch verbunden ist und falls nein, statt CurrentDevice.Device zu prüfen, wird das CurrentDevice überprüft.
             if (BTLEDeviceService.CurrentDevice == null || (BTLEDeviceService.CurrentDevice != null && BTLEDeviceService.CurrentDevice.Device != null && !BTLEDeviceService.CurrentDevice.Device.IsConnected()))
@@ -165,7 +165,7 @@ namespace Bririfen.Droid
             viewModel.PropertyChanged -= ViewModel_PropertyChanged;
             viewModel.UnsubscribeFromAdapterStatusChanges();
             viewModel.UnsubscribeFromConnectionStatusChanges();
-            if (doDisconnet)
+            if (doDisconnect)
             {
                 BTLEDeviceService.ClearDevice();
             }
@@ -195,7 +195,7 @@ namespace Bririfen.Droid
 
         public void DoNotDisconnect()
         {
-            doDisconnet = false;
+            doDisconnect = false;
         }
 
         void BottomNavigationView_NavigationItemSelected(object sender, BottomNavigationView.NavigationItemSelectedEventArgs e)

@@ -205,7 +205,7 @@ namespace Bririfen.Droid.Activities
           else
           {
             Toaster.ShowToast(LocalizedString.GetString("LoginFailed"), true);
-            doDisconnet = false;
+            doDisconnect = false;
             Finish();
             return;
           }
@@ -216,7 +216,7 @@ namespace Bririfen.Droid.Activities
       alertDialog.SetNegativeButton(LocalizedString.GetString("Cancel"), (senderAlert, args) =>
       {
         alertDialog.Dispose();
-        doDisconnet = false;
+        doDisconnect = false;
         Finish();
       });
       alertDialog.Show();
@@ -377,7 +377,7 @@ namespace Bririfen.Droid.Activities
       dialog.Dispose();
       if (isLoginDialog)
       {
-        doDisconnet = false;
+        doDisconnect = false;
         Finish();
       }
     }

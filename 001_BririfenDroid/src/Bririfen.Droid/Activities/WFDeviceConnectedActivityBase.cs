@@ -19,7 +19,7 @@ namespace Bririfen.Droid.Activities
   public abstract class WFDeviceConnectedActivityBase : AndroidX.AppCompat.App.AppCompatActivity
   {
     #region GlobalDefinitions
-    protected bool doDisconnet = true;
+    protected bool doDisconnect = true;
 
     protected WFConfigViewModel viewModel;
     protected bool backToDeviceListInitiated;
@@ -67,7 +67,7 @@ namespace Bririfen.Droid.Activities
 
     public override void OnBackPressed()
     {
-      doDisconnet = false;
+      doDisconnect = false;
       Finish();
     }
 
@@ -99,7 +99,7 @@ namespace Bririfen.Droid.Activities
       viewModel.PropertyChanged -= ViewModel_PropertyChanged;
       viewModel.UnsubscribeFromAdapterStatusChanges();
       viewModel.UnsubscribeFromConnectionStatusChanges();
-      if (doDisconnet)
+      if (doDisconnect)
       {
         BTLEDeviceService.ClearDevice();
       }
@@ -107,7 +107,7 @@ namespace Bririfen.Droid.Activities
 
     public override bool OnOptionsItemSelected(IMenuItem item)
     {
-      doDisconnet = false;
+      doDisconnect = false;
       Finish();
       return true;
     }
@@ -128,7 +128,7 @@ namespace Bririfen.Droid.Activities
       viewModel.PropertyChanged -= ViewModel_PropertyChanged;
       viewModel.UnsubscribeFromAdapterStatusChanges();
       viewModel.UnsubscribeFromConnectionStatusChanges();
-      if (doDisconnet)
+      if (doDisconnect)
       {
         BTLEDeviceService.ClearDevice();
       }

@@ -35,19 +35,19 @@ namespace Bririfen.Droid.Activities
 
         private AppCompatButton saveButton;
 
-        private View seperatorView1;
+        private View separatorView1;
 
         private TextView warningText;
 
         private TextView warningInfoText;
 
-        private View seperatorView2;
+        private View separatorView2;
 
         private TextView infoText;
 
         private TextView infoInfoText;
 
-        private View seperatorView3;
+        private View separatorView3;
 
         private TextView descriptionText;
 
@@ -114,7 +114,7 @@ namespace Bririfen.Droid.Activities
             this.saveButton.Enabled = false;
             this.saveButton.Click += (s, e) => SaveValue();
 
-            this.seperatorView1 = FindViewById<View>(Resource.Id.wfEditValuesSeparator);
+            this.separatorView1 = FindViewById<View>(Resource.Id.wfEditValuesSeparator);
             this.warningText = FindViewById<TextView>(Resource.Id.wfEditValuesWarningTextView);
             this.warningText.Text = LocalizedString.GetString("Warning");
             this.warningText.SetTextColor(Android.Graphics.Color.ParseColor("#484F54"));
@@ -122,7 +122,7 @@ namespace Bririfen.Droid.Activities
             this.warningInfoText.Text = LocalizedString.GetString("DependingValuesInfo");
             this.warningInfoText.SetTextColor(Android.Graphics.Color.ParseColor("#484F54"));
 
-            this.seperatorView2 = FindViewById<View>(Resource.Id.wfEditValuesSeparator2);
+            this.separatorView2 = FindViewById<View>(Resource.Id.wfEditValuesSeparator2);
             this.infoText = FindViewById<TextView>(Resource.Id.wfEditValuesInfoTextView);
             this.infoText.Text = LocalizedString.GetString("Information");
             this.infoText.SetTextColor(Android.Graphics.Color.ParseColor("#484F54"));
@@ -130,7 +130,7 @@ namespace Bririfen.Droid.Activities
             this.infoInfoText.Text = LocalizedString.GetString("MinValue") + LocalizedString.GetString("MaxValue") + LocalizedString.GetString("Unit");
             this.infoInfoText.SetTextColor(Android.Graphics.Color.ParseColor("#484F54"));
 
-            this.seperatorView3 = FindViewById<View>(Resource.Id.wfEditValuesSeparator3);
+            this.separatorView3 = FindViewById<View>(Resource.Id.wfEditValuesSeparator3);
             this.descriptionText = FindViewById<TextView>(Resource.Id.wfEditValuesDescriptionTextView);
             this.descriptionText.Text = LocalizedString.GetString("Description");
             this.descriptionText.SetTextColor(Android.Graphics.Color.ParseColor("#484F54"));
@@ -181,7 +181,7 @@ namespace Bririfen.Droid.Activities
 
                 if (characteristic.DependingValues == null || characteristic.DependingValues.Count == 0)
                 {
-                    this.seperatorView1.Visibility = ViewStates.Gone;
+                    this.separatorView1.Visibility = ViewStates.Gone;
                     this.warningText.Visibility = ViewStates.Gone;
                     this.warningInfoText.Visibility = ViewStates.Gone;
                 }
@@ -195,7 +195,7 @@ namespace Bririfen.Droid.Activities
                 }
                 if (!characteristic.HasMinMaxValue)
                 {
-                    this.seperatorView2.Visibility = ViewStates.Gone;
+                    this.separatorView2.Visibility = ViewStates.Gone;
                     this.infoText.Visibility = ViewStates.Gone;
                     this.infoInfoText.Visibility = ViewStates.Gone;
                 }
@@ -210,7 +210,7 @@ namespace Bririfen.Droid.Activities
                 }
                 if (string.IsNullOrWhiteSpace(characteristic.Description))
                 {
-                    this.seperatorView3.Visibility = ViewStates.Gone;
+                    this.separatorView3.Visibility = ViewStates.Gone;
                     this.descriptionText.Visibility = ViewStates.Gone;
                     this.descriptionInfoText.Visibility = ViewStates.Gone;
                 }
@@ -321,7 +321,7 @@ namespace Bririfen.Droid.Activities
                 AndroidHUD.AndHUD.Shared.Dismiss(this);
                 if (result)
                 {
-                    this.doDisconnet = false;
+                    this.doDisconnect = false;
                     // workaround, only go back to last activity
                     this.Finish();
                 }

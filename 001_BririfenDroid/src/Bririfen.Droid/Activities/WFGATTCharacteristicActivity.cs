@@ -463,7 +463,7 @@ namespace Bririfen.Droid.Activities
 
         private void DoNotDisconnect()
         {
-            this.doDisconnet = false;
+            this.doDisconnect = false;
         }
 
         /**

@@ -186,7 +186,7 @@ namespace Bririfen.Droid.Activities
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
-            doDisconnet = true;
+            doDisconnect = true;
             if (requestCode == REQUEST_EXTERNAL_STORAGE_PERMISSION_RESULT)
             {
                 if (grantResults.Length == 2 && grantResults[0] == Permission.Granted && grantResults[1] == Permission.Granted)
@@ -249,7 +249,7 @@ namespace Bririfen.Droid.Activities
                 alertDialog.SetOnCancelListener(this);
                 alertDialog.SetPositiveButton(LocalizedString.GetString("OK"), (object senderAlert, DialogClickEventArgs args) =>
                 {
-                    doDisconnet = false;
+                    doDisconnect = false;
 
                     alertDialog.Dispose();
                     RequestPermissions(requiredPermissions, REQUEST_EXTERNAL_STORAGE_PERMISSION_RESULT);
@@ -271,9 +271,9 @@ namespace Bririfen.Droid.Activities
             bool result = false;
             try
             {
-                doDisconnet = false;
+                doDisconnect = false;
                 FileData fileData = await CrossFilePicker.Current.PickFile(new string[] { "text/plain" });
-                doDisconnet = true;
+                doDisconnect = true;
 
                 if (fileData != null)
                 {

@@ -219,7 +219,7 @@ namespace Bririfen.Droid.Activities
 
             if (returnedFromSharing)
             {
-                doDisconnet = true;
+                doDisconnect = true;
                 try
                 {
                     System.IO.File.Delete(shareFileFullPathName);
@@ -232,7 +232,7 @@ namespace Bririfen.Droid.Activities
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
-            doDisconnet = true;
+            doDisconnect = true;
             if (requestCode == REQUEST_SHARE_PERMISSION_RESULT)
             {
                 if (grantResults.Length == 2 && grantResults[0] == Permission.Granted && grantResults[1] == Permission.Granted)
@@ -269,7 +269,7 @@ namespace Bririfen.Droid.Activities
         {
             base.OnActivityResult(requestCode, resultCode, data);
   
-            doDisconnet = true;
+            doDisconnect = true;
             if (requestCode == CREATE_DOCUMENT_ACTIVITY_RESULT)
             {
                 if (resultCode == Result.Ok)
@@ -373,7 +373,7 @@ namespace Bririfen.Droid.Activities
                 alertDialog.SetOnCancelListener(this);
                 alertDialog.SetPositiveButton(LocalizedString.GetString("OK"), (senderAlert, args) =>
                 {
-                    doDisconnet = false;
+                    doDisconnect = false;
                     alertDialog.Dispose();
                     RequestPermissions(requiredPermissions, REQUEST_EXTERNAL_STORAGE_PERMISSION_RESULT);
                 });
@@ -429,7 +429,7 @@ namespace Bririfen.Droid.Activities
 
             AndHUD.Shared.Dismiss(this);
 
-            doDisconnet = false;
+            doDisconnect = false;
             try
             {
                 DirectoryInfo dir = Directory.CreateDirectory(System.IO.Path.Combine(GetExternalFilesDir(null).AbsolutePath, "Bririfen"));
@@ -446,7 +446,7 @@ namespace Bririfen.Droid.Activities
             }
             catch
             {
-                doDisconnet = true;
+                doDisconnect = true;
                 state = ESaveDeviceConfigState.SaveConfigFileError;
                 RedrawView();
             }
@@ -457,7 +457,7 @@ namespace Bririfen.Droid.Activities
         {
             try
             {
-                doDisconnet = false;
+                doDisconnect = false;
                 shareFileFullPathName = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), configNameEdit.Text.Replace(".txt", "") + ".txt");
                 byte[] configurationData = StringConverter.Base64EncodeAsByteArray(deviceConfigAsJson);
                 File.WriteAllBytes(shareFileFullPathName, configurationData);

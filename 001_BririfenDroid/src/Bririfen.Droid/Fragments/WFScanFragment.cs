@@ -60,8 +60,8 @@ namespace Bririfen.Droid.Fragments
         bool disconnectDisplayed;
 
         bool isConnecting;
-        List<string> connectionAttemps;
-        string currentConnectionAttemp;
+        List<string> connectionAttempts;
+        string currentConnectionAttempt;
 
         System.Threading.Timer timer;
 
@@ -69,7 +69,7 @@ namespace Bririfen.Droid.Fragments
         {
             deviceList = new List<IWFDeviceConfig>();
             viewModel = new WFScanViewModel();
-            connectionAttemps = new List<string>();
+            connectionAttempts = new List<string>();
         }
 
         public override Android.Views.View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -347,8 +347,8 @@ namespace Bririfen.Droid.Fragments
 
                 timer = new System.Threading.Timer((state) =>
                 {
-                    connectionAttemps.Remove(currentConnectionAttemp);
-                    currentConnectionAttemp = null;
+                    connectionAttempts.Remove(currentConnectionAttempt);
+                    currentConnectionAttempt = null;
 
                     ReportProgress(-1);
 
@@ -359,8 +359,8 @@ namespace Bririfen.Droid.Fragments
                     StopTimer();
                 }, deviceConfig, 30000, System.Threading.Timeout.Infinite);
 
-                currentConnectionAttemp = Guid.NewGuid().ToString();
-                connectionAttemps.Add(currentConnectionAttemp);
+                currentConnectionAttempt = Guid.NewGuid().ToString();
+                connectionAttempts.Add(currentConnectionAttempt);
 
                 // connect to device
                 BTLEDeviceService.ConnectToDevice(async (device) =>
@@ -429,7 +429,7 @@ namespace Bririfen.Droid.Fragments
 
                     try
                     {
-                        string connectionAttemp = currentConnectionAttemp;
+                        string connectionAttempt = currentConnectionAttempt;
 
                         await Task.Delay(777);
 
@@ -437,7 +437,7 @@ namespace Bririfen.Droid.Fragments
                         Version currentAppVersion = AppInfo.Version;
                         Version firmwareVersion = await BTLEDeviceService.CurrentDeviceConfig.GetFirmwareVersionAsync();
 
-                        if (!CheckAppCompatibility(currentAppVersion, firmwareVersion) && connectionAttemps.Contains(connectionAttemp))
+                        if (!CheckAppCompatibility(currentAppVersion, firmwareVersion) && connectionAttempts.Contains(connectionAttempt))
                         {
                             StopTimer();
 
@@ -456,7 +456,7 @@ namespace Bririfen.Droid.Fragments
 
                             await FirmwareUpdate(BTLEDeviceService.CurrentDeviceConfig.AppRequiredFirmwareVersion, false);
 
-                            if (connectionAttemps.Contains(connectionAttemp))
+                            if (connectionAttempts.Contains(connectionAttempt))
                             {
                                 StopTimer();
                                 BTLEDeviceService.ClearDevice();
@@ -468,7 +468,7 @@ namespace Bririfen.Droid.Fragments
 
                         var (result, lastRunningSoftwareOnDevice) = await BTLEDeviceService.CurrentDeviceConfig.CheckIfSoftwareOKAsync();
 
-                        if (!result && lastRunningSoftwareOnDevice == null && connectionAttemps.Contains(connectionAttemp))
+                        if (!result && lastRunningSoftwareOnDevice == null && connectionAttempts.Contains(connectionAttempt))
                         {
                             StopTimer();
 
@@ -479,13 +479,13 @@ namespace Bririfen.Droid.Fragments
                         }
 
                         // trigger update of device software
-                        if (!result && connectionAttemps.Contains(connectionAttemp))
+                        if (!result && connectionAttempts.Contains(connectionAttempt))
                         {
                             StopTimer();
                             Activity.RunOnUiThread(() => { AndHUD.Shared.Show(Context, LocalizedString.GetString("SearchForUpdates"), -1, MaskType.Black); });
                             if(!await SoftwareUpdateRetry(firmwareVersion, lastRunningSoftwareOnDevice))
                             {
-                                if (connectionAttemps.Contains(connectionAttemp))
+                                if (connectionAttempts.Contains(connectionAttempt))
                                 {
                                     BTLEDeviceService.ClearDevice();
                                     await Task.Delay(1000);
@@ -498,7 +498,7 @@ namespace Bririfen.Droid.Fragments
                         // auth
                         Activity.RunOnUiThread(() => { AndHUD.Shared.Show(Context, LocalizedString.GetString("AuthenticatingWithDevice"), -1, MaskType.Black); });
                         result = await BTLEDeviceService.CurrentDeviceConfig.GetStartupValuesAsync();
-                        if (!result && connectionAttemps.Contains(connectionAttemp))
+                        if (!result && connectionAttempts.Contains(connectionAttempt))
                         {
                             StopTimer();
 
@@ -510,7 +510,7 @@ namespace Bririfen.Droid.Fragments
 
                         Activity.RunOnUiThread(() => { AndHUD.Shared.Show(Context, LocalizedString.GetString("ReadingValuesFromDevice"), -1, MaskType.Black); });
                         result = await BTLEDeviceService.CurrentDeviceConfig.InitDashboardAsync();
-                        if (!result && connectionAttemps.Contains(connectionAttemp))
+                        if (!result && connectionAttempts.Contains(connectionAttempt))
                         {
                             StopTimer();
 
@@ -521,7 +521,7 @@ namespace Bririfen.Droid.Fragments
                         }
 
                         result = await BTLEDeviceService.CurrentDeviceConfig.StartNotifications();
-                        if (!result && connectionAttemps.Contains(connectionAttemp))
+                        if (!result && connectionAttempts.Contains(connectionAttempt))
                         {
                             StopTimer();
 
@@ -540,11 +540,11 @@ namespace Bririfen.Droid.Fragments
                             // asynchronous initialization of device configuration call drivers
                             Task.Factory.StartNew(async () => 
                             {
-                                if (result && connectionAttemps.Contains(connectionAttemp))
+                                if (result && connectionAttempts.Contains(connectionAttempt))
                                     result = await BTLEDeviceService.CurrentDeviceConfig.InitInputAsync();
-                                if (result && connectionAttemps.Contains(connectionAttemp))
+                                if (result && connectionAttempts.Contains(connectionAttempt))
                                     result = await BTLEDeviceService.CurrentDeviceConfig.InitRampAsync();
-                                if (result && connectionAttemps.Contains(connectionAttemp))
+                                if (result && connectionAttempts.Contains(connectionAttempt))
                                     result = await BTLEDeviceService.CurrentDeviceConfig.InitOutputAsync();
                             });
                             AndHUD.Shared.Dismiss(Context);
@@ -993,8 +993,8 @@ namespace Bririfen.Droid.Fragments
         {
             isConnecting = false;
 
-            connectionAttemps.Remove(currentConnectionAttemp);
-            currentConnectionAttemp = null;
+            connectionAttempts.Remove(currentConnectionAttempt);
+            currentConnectionAttempt = null;
 
             Activity.RunOnUiThread(() =>
             {
