@@ -83,7 +83,7 @@ namespace Bririfen.Droid
             toggle.SyncState();
 
             toolbar.SetBackgroundColor(Color.ParseColor("#0D0D0D"));
-            toolbar.SetTitleTextColor((int)Color.ParseColor("#FFFFFF"));
+            toolbar.SetTitleTextColor(Color.ParseColor("#FFFFFF"));
             toggle.DrawerArrowDrawable.Color = Color.ParseColor("#FFFFFF");
 
             int[] colors = { Color.ParseColor("#0D0D0D"), Color.ParseColor("#0D0D0D"), Color.ParseColor("#0D0D0D"), Color.ParseColor("#484F54") };

@@ -83,7 +83,7 @@ namespace Bririfen.Droid
             SupportActionBar.Title = navigationItems.ElementAt(0).Title;
 
             toolbar.SetBackgroundColor(Color.ParseColor("#0D0D0D"));
-            toolbar.SetTitleTextColor((int) Color.ParseColor("#FFFFFF"));
+            toolbar.SetTitleTextColor(Color.ParseColor("#FFFFFF"));
 
             bottomNavigationView.SetBackgroundColor(Color.ParseColor("#0090BF"));
             bottomNavigationView.NavigationItemSelected += BottomNavigationView_NavigationItemSelected;

@@ -64,7 +64,7 @@ namespace Bririfen.Droid.Activities
 			SupportActionBar.SetDisplayShowTitleEnabled(true);
 
 			toolbar.SetBackgroundColor(Color.ParseColor("#0D0D0D"));
-			toolbar.SetTitleTextColor((int)Color.ParseColor("#FFFFFF"));
+			toolbar.SetTitleTextColor(Color.ParseColor("#FFFFFF"));
 
 			toolbar.Title = null;
 
@@ -73,7 +73,7 @@ namespace Bririfen.Droid.Activities
 			SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(fmtOne);
 
 			Android.Graphics.Drawables.Drawable upArrow = ResourcesCompat.GetDrawable(this.Resources, Resource.Drawable.back_arrow_icon, null);
-			upArrow.SetColorFilter(BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat((int)Color.ParseColor("#FFFFFF"),
+			upArrow.SetColorFilter(BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat(Color.ParseColor("#FFFFFF"),
 				BlendModeCompat.SrcAtop));
 
 			SupportActionBar.SetHomeAsUpIndicator(upArrow);
@@ -142,7 +142,7 @@ namespace Bririfen.Droid.Activities
 			saveButton.SetTextColor(Color.ParseColor("#FFFFFF"));
 			saveButton.SetBackgroundResource(Resource.Drawable.disabled_primary_button_background_rounded);
 
-			saveButton.SetTextSize(ComplexUnitType.Sp, (float)buttonFontSize);
+			saveButton.SetTextSize(ComplexUnitType.Sp, buttonFontSize);
 
 			saveButton.SetPadding(defaultPadding, 0, defaultPadding, 0);
 			saveButton.SetMinimumHeight(buttonHeight);

@@ -52,7 +52,7 @@ namespace Bririfen.Droid.Activities
       SupportActionBar.SetHomeButtonEnabled(true);
       SupportActionBar.SetDisplayShowTitleEnabled(true);
       toolbar.SetBackgroundColor(Color.ParseColor("#0D0D0D"));
-      toolbar.SetTitleTextColor(Convert.ToInt32(Color.ParseColor("#FFFFFF")));
+      toolbar.SetTitleTextColor(Color.ParseColor("#FFFFFF"));
       toolbar.Title = null;
       string formattedText = ToolbarTitleFormatter.Format(LocalizedString.GetString("SettingChangePassword"));
       SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(formattedText);

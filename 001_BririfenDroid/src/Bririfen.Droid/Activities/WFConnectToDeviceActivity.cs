@@ -41,7 +41,7 @@ namespace Bririfen.Droid.Activities
       SupportActionBar.SetHomeButtonEnabled(true);
       SupportActionBar.Title = deviceGUID;
       toolbar.SetBackgroundColor(Color.ParseColor("#0D0D0D"));
-      toolbar.SetTitleTextColor(Convert.ToInt32(Color.ParseColor("#0090BF")));
+      toolbar.SetTitleTextColor(Color.ParseColor("#0090BF"));
       Android.Graphics.Drawables.Drawable upArrow = global::AndroidX.Core.Content.Resources.ResourcesCompat.GetDrawable(Resources, Resource.Drawable.ic_back_bare, null);
       upArrow.SetColorFilter(AndroidX.Core.Graphics.BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat(Color.ParseColor("#0090BF"), AndroidX.Core.Graphics.BlendModeCompat.SrcAtop));
       SupportActionBar.SetHomeAsUpIndicator(upArrow);

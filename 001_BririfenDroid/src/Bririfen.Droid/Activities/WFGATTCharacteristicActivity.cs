@@ -65,7 +65,7 @@ namespace Bririfen.Droid.Activities
             SupportActionBar.SetHomeButtonEnabled(true);
             SupportActionBar.SetDisplayShowTitleEnabled(true);
             this.toolbar.SetBackgroundColor(Android.Graphics.Color.ParseColor("#0D0D0D"));
-            this.toolbar.SetTitleTextColor((int)Android.Graphics.Color.ParseColor("#FFFFFF"));
+            this.toolbar.SetTitleTextColor(Android.Graphics.Color.ParseColor("#FFFFFF"));
             this.toolbar.Title = null;
             string toolbarTitle = "Bririfen";
 

@@ -89,14 +89,14 @@ namespace Bririfen.Droid.Activities
             toolbar.SetBackgroundColor(Color.ParseColor("#0D0D0D"));
 
             // Set Titel Color
-            toolbar.SetTitleTextColor((int)Color.ParseColor("#FFFFFF"));
+            toolbar.SetTitleTextColor(Color.ParseColor("#FFFFFF"));
             toolbar.Title = null;
             string title = ToolbarTitleFormatter.Format(LocalizedString.GetString("SettingRestoreDeviceConfig"));
             SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(title);
 
             // white chevron for adaptive navigation
             Drawable drawable = ResourcesCompat.GetDrawable(Resources, Resource.Drawable.ic_material_arrow_back, null);
-            drawable.SetColorFilter(BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat((int)Color.ParseColor("#FFFFFF"), BlendModeCompat.SrcAtop));
+            drawable.SetColorFilter(BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat(Color.ParseColor("#FFFFFF"), BlendModeCompat.SrcAtop));
             SupportActionBar.SetHomeAsUpIndicator(drawable);
 
 

@@ -75,18 +75,18 @@ namespace Bririfen.Droid.Activities
 
             toolbar = FindViewById<AndroidX.AppCompat.Widget.Toolbar>(Resource.Id.toolbar);
             SetSupportActionBar(toolbar);
-            ((AndroidX.AppCompat.App.AppCompatActivity)this).SupportActionBar.SetDisplayHomeAsUpEnabled(true);
-            ((AndroidX.AppCompat.App.AppCompatActivity)this).SupportActionBar.SetHomeButtonEnabled(true);
-            ((AndroidX.AppCompat.App.AppCompatActivity)this).SupportActionBar.SetDisplayShowTitleEnabled(true);
+            SupportActionBar.SetDisplayHomeAsUpEnabled(true);
+            SupportActionBar.SetHomeButtonEnabled(true);
+            SupportActionBar.SetDisplayShowTitleEnabled(true);
             toolbar.SetBackgroundColor(Android.Graphics.Color.ParseColor("#0D0D0D"));
-            toolbar.SetTitleTextColor((int)Android.Graphics.Color.ParseColor("#FFFFFF"));
+            toolbar.SetTitleTextColor(Android.Graphics.Color.ParseColor("#FFFFFF"));
             toolbar.Title = null;
             string title = ToolbarTitleFormatter.Format(LocalizedString.GetString("SettingSaveDeviceConfig"));
-            ((AndroidX.AppCompat.App.AppCompatActivity)this).SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(title);
+            SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(title);
 
             var drawable = AndroidX.Core.Content.Resources.ResourcesCompat.GetDrawable(Resources, Resource.Drawable.baseline_arrow_back_24, null);
-            drawable.SetColorFilter(AndroidX.Core.Graphics.BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat((int)Android.Graphics.Color.ParseColor("#FFFFFF"), AndroidX.Core.Graphics.BlendModeCompat.SrcAtop));
-            ((AndroidX.AppCompat.App.AppCompatActivity)this).SupportActionBar.SetHomeAsUpIndicator(drawable);
+            drawable.SetColorFilter(AndroidX.Core.Graphics.BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat(Android.Graphics.Color.ParseColor("#FFFFFF"), AndroidX.Core.Graphics.BlendModeCompat.SrcAtop));
+            SupportActionBar.SetHomeAsUpIndicator(drawable);
 
             deviceIcon = FindViewById<ImageView>(Resource.Id.deviceimage);
             deviceName = FindViewById<TextView>(Resource.Id.devicename);

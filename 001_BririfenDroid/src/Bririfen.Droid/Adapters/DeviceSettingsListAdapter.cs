@@ -53,7 +53,7 @@ namespace Bririfen.Droid.Adapters
             viewHolder.TitleTextView.Text = items[position].Master;
             using (Drawable drawable = ResourcesCompat.GetDrawable(context.Resources, (int)typeof(Resource.Drawable).GetField(items[position].Icon).GetValue(null), null))
             {
-                drawable.SetColorFilter(BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat((int)Android.Graphics.Color.ParseColor("#0090BF"), BlendModeCompat.SrcAtop));
+                drawable.SetColorFilter(BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat(Android.Graphics.Color.ParseColor("#0090BF"), BlendModeCompat.SrcAtop));
                 viewHolder.ImageView.SetImageDrawable(drawable);
             }
 
