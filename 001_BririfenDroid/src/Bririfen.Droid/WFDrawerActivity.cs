@@ -55,7 +55,7 @@ namespace Bririfen.Droid
             Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             DeviceDisplay.KeepScreenOn = true;
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
                 Window.SetStatusBarColor(Color.ParseColor("#0D0D0D"));

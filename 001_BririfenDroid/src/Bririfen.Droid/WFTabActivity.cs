@@ -56,7 +56,7 @@ namespace Bririfen.Droid
             viewModel.SubscribeToAdapterStatusChanges();
             viewModel.SubscribeToConnectionStatusChanges();
 
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
                 Window.SetStatusBarColor(Color.ParseColor("#0D0D0D"));

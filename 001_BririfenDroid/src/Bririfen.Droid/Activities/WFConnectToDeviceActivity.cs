@@ -27,7 +27,7 @@ namespace Bririfen.Droid.Activities
       Xamarin.Essentials.DeviceDisplay.KeepScreenOn = true;
       deviceGUID = Intent.GetStringExtra("deviceGUID");
 
-      if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+      if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
       {
         Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
         Window.SetStatusBarColor(Color.ParseColor("#0D0D0D"));

@@ -57,7 +57,7 @@ namespace Bririfen.Droid.Activities
       viewModel.SubscribeToAdapterStatusChanges();
       viewModel.SubscribeToConnectionStatusChanges();
 
-      if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+      if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
       {
         Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
         Window.SetStatusBarColor(Color.ParseColor("#0D0D0D"));

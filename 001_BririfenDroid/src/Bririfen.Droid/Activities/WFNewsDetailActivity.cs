@@ -56,7 +56,7 @@ namespace Bririfen.Droid.Activities
         {
             base.OnCreate(savedInstanceState);
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
                 Window.SetStatusBarColor(Android.Graphics.Color.ParseColor("#0D0D0D"));

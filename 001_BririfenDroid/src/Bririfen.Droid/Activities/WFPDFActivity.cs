@@ -47,7 +47,7 @@ namespace Bririfen.Droid.Activities
 
             this.documentPath = this.Intent.GetStringExtra("documentPath");
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
                 Window.SetStatusBarColor(Android.Graphics.Color.ParseColor("#0D0D0D"));

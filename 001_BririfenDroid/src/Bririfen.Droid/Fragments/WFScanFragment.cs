@@ -74,7 +74,7 @@ namespace Bririfen.Droid.Fragments
 
         public override Android.Views.View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            HasOptionsMenu = (int)Build.VERSION.SdkInt >= 23;
+            HasOptionsMenu = Build.VERSION.SdkInt >= BuildVersionCodes.M;
 
             Android.Views.View view = inflater.Inflate(Resource.Layout.WFScanLayout, container, false);
             view.SetBackgroundColor(Android.Graphics.Color.White);
@@ -82,7 +82,7 @@ namespace Bririfen.Droid.Fragments
             noDeviceImageView = view.FindViewById<ImageView>(Resource.Id.noDeviceImageView);
             noDeviceImageView.Visibility = ViewStates.Invisible;
             noDeviceTextView = view.FindViewById<TextView>(Resource.Id.noDeviceTextView);
-            noDeviceTextView.Text = (int)Build.VERSION.SdkInt >= 23 ? LocalizedString.GetString("NoDeviceInfoM") : LocalizedString.GetString("NoDeviceInfo");
+            noDeviceTextView.Text = Build.VERSION.SdkInt >= BuildVersionCodes.M ? LocalizedString.GetString("NoDeviceInfoM") : LocalizedString.GetString("NoDeviceInfo");
             noDeviceTextView.SetTextColor(Color.ParseColor("#484F54"));
             noDeviceTextView.Visibility = ViewStates.Invisible;
             nearbyDevicesImageView = view.FindViewById<ImageView>(Resource.Id.nearbyDevicesImageView);
@@ -213,7 +213,7 @@ namespace Bririfen.Droid.Fragments
         {
             menu.Clear();
 
-            if ((int)Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 SpannableString spannableLocationString = new SpannableString(LocalizedString.GetString("LocationSettings"));
                 spannableLocationString.SetSpan(new ForegroundColorSpan(Color.ParseColor("#FFFFFF")), 0, spannableLocationString.Length(), 0);
@@ -233,7 +233,7 @@ namespace Bririfen.Droid.Fragments
         {
             if (item.ItemId == 4712)
             {
-                if ((int)Build.VERSION.SdkInt >= 23)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
                     LocationManager manager;
                     manager = (LocationManager)Activity.GetSystemService(Context.LocationService);

@@ -34,7 +34,7 @@ namespace Bririfen.Droid.Infrastructure
         public static ISpanned HtmlFormat(string title)
         {
             ISpanned result;
-            if ((int)Build.VERSION.SdkInt < 24)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.N)
             {
                 result = Html.FromHtml(title);
             }
