@@ -33,6 +33,7 @@ using Bririfen.Droid.Activities;
 using Plugin.Connectivity;
 using Bririfen.Droid.Infrastructure;
 using Bririfen.SharedLib.Data;
+using Bririfen.SharedLib.Entities;
 using Xamarin.Essentials;
 using Resource = Bririfen.Droid.Resource;
 
@@ -170,13 +171,13 @@ namespace Bririfen.Droid
             base.OnResume();
 
             var repository = new AppRepository();
-            if (repository.GetSettings().GetAppSetting("PRIVACY_POPUP_SHOWN") == "false") {
+            if (repository.GetSettings().GetAppSetting(Settings.PRIVACY_POPUP_SHOWN) == "false") {
             AlertDialog.Builder alertDialog = new AlertDialog.Builder(this);
             alertDialog.SetTitle(LocalizedString.GetString("AboutPrivacy"));
             alertDialog.SetMessage(LocalizedString.GetString("AboutPrivacyText"));
             alertDialog.SetPositiveButton(LocalizedString.GetString("AboutPrivacyButtonPos"), async (senderAlert, args) => {
                 alertDialog.Dispose();
-                await repository.UpdateSettingsAsync("PRIVACY_POPUP_SHOWN", "true");
+                await repository.UpdateSettingsAsync(Settings.PRIVACY_POPUP_SHOWN, "true");
             });
             alertDialog.SetNeutralButton(LocalizedString.GetString("AboutPrivacyButton"), (senderAlert, args) => {
                 alertDialog.Dispose();
@@ -192,7 +193,7 @@ namespace Bririfen.Droid
             });
             alertDialog.SetNegativeButton(LocalizedString.GetString("AboutPrivacyButtonNeg"), async (senderAlert, args) => {
                 alertDialog.Dispose();
-                await repository.UpdateSettingsAsync("PRIVACY_POPUP_SHOWN", "true");
+                await repository.UpdateSettingsAsync(Settings.PRIVACY_POPUP_SHOWN, "true");
             });
             alertDialog.Show();
             }

@@ -11,6 +11,7 @@ using FFImageLoading;
 using Plugin.BluetoothLE;
 using Bririfen.Droid.Infrastructure;
 using Bririfen.SharedLib.Infrastructure;
+using Bririfen.SharedLib.Models;
 using Bririfen.SharedLib.Services;
 using Bririfen.SharedLib.ViewModels;
 
@@ -174,22 +175,22 @@ namespace Bririfen.Droid.Activities
       {
         return;
       }
-      if (deviceState == 0)
+      if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Init)
       {
         deviceStatus.Text = LocalizedString.GetString("DeviceStateInit");
         deviceStatus.SetTextColor(Color.ParseColor("#AC162C"));
       }
-      if (deviceState == 1)
+      if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Disabled)
       {
         deviceStatus.Text = LocalizedString.GetString("DeviceStateDisabled");
         deviceStatus.SetTextColor(Color.ParseColor("#AC162C"));
       }
-      if (deviceState == 2)
+      if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Hold)
       {
         deviceStatus.Text = LocalizedString.GetString("DeviceStateHold");
         deviceStatus.SetTextColor(Color.Rgb(224, 187, 000));
       }
-      if (deviceState == 3)
+      if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Active)
       {
         deviceStatus.Text = LocalizedString.GetString("DeviceStateActive");
         deviceStatus.SetTextColor(Color.Rgb(000, 085, 000));

@@ -210,7 +210,7 @@ namespace Bririfen.Droid.Activities
 
         public void EditValue(int index)
         {
-            if (byte.Parse(BTLEDeviceService.CurrentDeviceConfig.DeviceStatus) != 1 && !this.items.ElementAt(index).IsAlwaysEditable)
+            if (byte.Parse(BTLEDeviceService.CurrentDeviceConfig.DeviceStatus) != (int)WFDeviceConfig.EDeviceStatus.Disabled && !this.items.ElementAt(index).IsAlwaysEditable)
             {
                 AnimateDeviceEnable();
 

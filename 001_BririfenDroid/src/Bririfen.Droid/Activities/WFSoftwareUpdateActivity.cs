@@ -332,7 +332,7 @@ namespace Bririfen.Droid.Activities
                 var result = await BTLEDeviceService.MCUUpdate(fileName, this);
                 AndHUD.Shared.Dismiss(this);
                 BTLEDeviceService.ClearDevice();
-                if (result != 0)
+                if (result != BTLEMCUErrors.NONE)
                 {
                     throw new Exception();
                 }

@@ -190,22 +190,22 @@ namespace Bririfen.Droid.Fragments
 
 		private void SetDeviceState(int deviceState)
 		{
-			if (deviceState == 0)
+			if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Init)
 			{
 				deviceStatus.Text = LocalizedString.GetString("DeviceStateInit");
 				deviceStatus.SetTextColor(Color.ParseColor("#AC162C"));
 			}
-			else if (deviceState == 1)
+			else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Disabled)
 			{
 				deviceStatus.Text = LocalizedString.GetString("DeviceStateDisabled");
 				deviceStatus.SetTextColor(Color.ParseColor("#AC162C"));
 			}
-			else if (deviceState == 2)
+			else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Hold)
 			{
 				deviceStatus.Text = LocalizedString.GetString("DeviceStateHold");
 				deviceStatus.SetTextColor(Color.Rgb(224, 187, 0));
 			}
-			else if (deviceState == 3)
+			else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Active)
 			{
 				deviceStatus.Text = LocalizedString.GetString("DeviceStateActive");
 				deviceStatus.SetTextColor(Color.Rgb(0, 85, 0));

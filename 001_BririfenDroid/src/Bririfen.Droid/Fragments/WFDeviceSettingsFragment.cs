@@ -238,7 +238,7 @@ namespace Bririfen.Droid.Fragments
         #region Public Methods
         public void EditValue(int index)
         {
-            if (byte.Parse(BTLEDeviceService.CurrentDeviceConfig.DeviceStatus) != 1)
+            if (byte.Parse(BTLEDeviceService.CurrentDeviceConfig.DeviceStatus) != (int)WFDeviceConfig.EDeviceStatus.Disabled)
             {
                 Toaster.ShowToast(LocalizedString.GetString("DeviceSettingsEditingInfo"), false, ToastLength.Long);
                 return;
@@ -340,23 +340,23 @@ namespace Bririfen.Droid.Fragments
 
         void SetDeviceState(int deviceState)
         {
-            if (deviceState == 0)
+            if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Init)
             {
                 deviceStatus.Text = LocalizedString.GetString("DeviceStateInit");
                 deviceStatus.SetTextColor(Android.Graphics.Color.ParseColor("#AC162C"));
             }
-            else if (deviceState == 1)
+            else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Disabled)
             {
                 deviceStatus.Text = LocalizedString.GetString("DeviceStateDisabled");
                 deviceStatus.SetTextColor(Android.Graphics.Color.ParseColor("#AC162C"));
             }
-            else if (deviceState == 2)
+            else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Hold)
             {
                 // Yellow
                 deviceStatus.Text = LocalizedString.GetString("DeviceStateHold");
                 deviceStatus.SetTextColor(Android.Graphics.Color.Rgb(224, 187, 0));
             }
-            else if (deviceState == 3)
+            else if (deviceState == (int)WFDeviceConfig.EDeviceStatus.Active)
             {
                 // Green
                 deviceStatus.Text = LocalizedString.GetString("DeviceStateActive");

@@ -447,9 +447,9 @@ namespace Bririfen.Droid.Fragments
             {
                 busSignalType = true;
             }
-            if (busSignalType && which > 1)
+            if (busSignalType && which > (int)WFDeviceConfig.EDeviceEnableState.On)
             {
-                which = 4;
+                which = (int)WFDeviceConfig.EDeviceEnableState.Bus;
             }
             await BTLEDeviceService.CurrentDeviceConfig.SetDeviceEnabledStateAsync((byte)which);
             SetDeviceEnabledState(Byte.Parse(BTLEDeviceService.CurrentDeviceConfig.DeviceEnableState));
