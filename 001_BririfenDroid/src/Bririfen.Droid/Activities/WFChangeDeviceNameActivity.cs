@@ -68,9 +68,9 @@ namespace Bririfen.Droid.Activities
 
 			toolbar.Title = null;
 
-			var fmtOne = ToolbarTitleFormatter.Format(SharedLib.Infrastructure.LocalizedString.GetString("ChangeDeviceName"));
+			var title = ToolbarTitleFormatter.Format(SharedLib.Infrastructure.LocalizedString.GetString("ChangeDeviceName"));
 
-			SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(fmtOne);
+			SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(title);
 
 			Android.Graphics.Drawables.Drawable upArrow = ResourcesCompat.GetDrawable(this.Resources, Resource.Drawable.back_arrow_icon, null);
 			upArrow.SetColorFilter(BlendModeColorFilterCompat.CreateBlendModeColorFilterCompat(Color.ParseColor("#FFFFFF"),

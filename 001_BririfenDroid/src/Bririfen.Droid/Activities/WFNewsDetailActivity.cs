@@ -132,7 +132,7 @@ namespace Bririfen.Droid.Activities
 
             if (this.news.ContentFull != null)
             {
-                setTextViewHTML(this.contentText, this.news.ContentFull);
+                SetTextViewHTML(this.contentText, this.news.ContentFull);
             }
             else
             {
@@ -154,7 +154,7 @@ namespace Bririfen.Droid.Activities
             
         }
         
-        private void RedrawView2() {
+        private void ShowPlayVideoIcon() {
             if (this.news.YouTubeVideoURL != null) {
                 this.playVideoIcon.Visibility = ViewStates.Visible;
                 this.videoThumbnail.Click += PlayIt_Click;
@@ -194,7 +194,7 @@ namespace Bririfen.Droid.Activities
                     this.news.YouTubeVideoURL = videoURL.OriginalString;
                     RunOnUiThread(() =>
                     {
-                        RedrawView2();
+                        ShowPlayVideoIcon();
                     });
                     return;
                 } else {
@@ -222,7 +222,7 @@ namespace Bririfen.Droid.Activities
 
         // helper
 
-        private void makeLinkClickable(SpannableStringBuilder strBuilder, URLSpan span)
+        private void MakeLinkClickable(SpannableStringBuilder strBuilder, URLSpan span)
         {
             int start = strBuilder.GetSpanStart(span);
             int end = strBuilder.GetSpanEnd(span);
@@ -280,14 +280,14 @@ namespace Bririfen.Droid.Activities
             strBuilder.RemoveSpan(span);
         }
 
-        private void setTextViewHTML(TextView text, string html)
+        private void SetTextViewHTML(TextView text, string html)
         {
             SpannableStringBuilder strBuilder = new SpannableStringBuilder(Android.Text.Html.FromHtml(html, FromHtmlOptions.ModeLegacy));
 
             Java.Lang.Object[] urls = strBuilder.GetSpans(0, Android.Text.Html.FromHtml(html, FromHtmlOptions.ModeLegacy).Length(), Java.Lang.Class.FromType(typeof(URLSpan)));
             foreach (URLSpan span in urls)
             {
-                makeLinkClickable(strBuilder, span);
+                MakeLinkClickable(strBuilder, span);
             }
             text.TextFormatted = strBuilder;
             text.MovementMethod = LinkMovementMethod.Instance;

@@ -62,8 +62,8 @@ namespace Bririfen.Droid.Activities
 
             toolbar.Title = null;
 
-            string assemblyVersion = LocalizedString.GetString("SettingSetSwitch");
-            string toolbarTitleFormatted = ToolbarTitleFormatter.Format(assemblyVersion);
+            string title = LocalizedString.GetString("SettingSetSwitch");
+            string toolbarTitleFormatted = ToolbarTitleFormatter.Format(title);
             SupportActionBar.TitleFormatted = ToolbarTitleFormatter.HtmlFormat(toolbarTitleFormatted);
 
             var drawable = ResourcesCompat.GetDrawable(this.Resources, Resource.Drawable.arrow_back_24dp, null);

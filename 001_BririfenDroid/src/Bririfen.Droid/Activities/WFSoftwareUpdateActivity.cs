@@ -286,9 +286,9 @@ namespace Bririfen.Droid.Activities
                 AndHUD.Shared.Show(this, LocalizedString.GetString("InstallingUpdates"), -1, MaskType.Black);
                 var versionStringInFileName = updateInfo.Version.ToString().Replace(".", "_") + "_";
                 var directoryName = updateInfo.Version.Major.ToString() + "_" + updateInfo.Version.Minor.ToString() + "/";
-                var versionString = BTLEDeviceService.CurrentDeviceConfig.IsBus ? "IOL" : "A";
+                var variantCode = BTLEDeviceService.CurrentDeviceConfig.IsBus ? "IOL" : "A";
                 var outputType = BTLEDeviceService.UseBin4SWUpdate ? ".bin" : ".mhx";
-                var updateFileName = versionStringInFileName + "GESO_" + versionString + outputType;
+                var updateFileName = versionStringInFileName + "GESO_" + variantCode + outputType;
                 UpdateService updateService = new UpdateService();
                 var result = await updateService.DownloadFileAsync(BTLEDeviceService.CurrentDevice.DeviceType.ToLower(), UpdateService.UpdateType.MCUFirmware, directoryName + updateFileName);
                 if (result != null && result.Length > 0)

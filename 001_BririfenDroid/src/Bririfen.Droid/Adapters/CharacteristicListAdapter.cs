@@ -13,7 +13,7 @@ namespace Bririfen.Droid.Adapters
     public class CharacteristicListAdapter : RecyclerView.Adapter
     {
         #region Private Fields
-        private List<GATTCharacteristicCellValue> deviceList;
+        private List<GATTCharacteristicCellValue> items;
         private AppCompatActivity context;
         #endregion
 
@@ -23,9 +23,9 @@ namespace Bririfen.Droid.Adapters
 
         #region Constructors
 
-        public CharacteristicListAdapter(List<GATTCharacteristicCellValue> deviceList, AppCompatActivity context)
+        public CharacteristicListAdapter(List<GATTCharacteristicCellValue> items, AppCompatActivity context)
         {
-            this.deviceList = deviceList;
+            this.items = items;
             this.context = context;
         }
 
@@ -42,12 +42,12 @@ namespace Bririfen.Droid.Adapters
         {
             ViewHolders.CharacteristicItemViewHolder viewHolder = holder as ViewHolders.CharacteristicItemViewHolder;
             
-            viewHolder.CharacteristicTextView.Text = deviceList[position].Characteristic;
+            viewHolder.CharacteristicTextView.Text = items[position].Characteristic;
             viewHolder.CharacteristicTextView.SetTextColor(Android.Graphics.Color.ParseColor("#0D0D0D"));
-            viewHolder.ValueTextView.Text = deviceList[position].CurrentValue;
+            viewHolder.ValueTextView.Text = items[position].CurrentValue;
             viewHolder.ValueTextView.SetTextColor(Android.Graphics.Color.ParseColor("#484F54"));
 
-            if ((context as Interfaces.IEditValue).IsDeviceDisabled && (!deviceList[position].IsLocked && !deviceList[position].IsBlocked) || deviceList[position].IsAlwaysEditable)
+            if ((context as Interfaces.IEditValue).IsDeviceDisabled && (!items[position].IsLocked && !items[position].IsBlocked) || items[position].IsAlwaysEditable)
             {
                 viewHolder.ChevronImageView.Visibility = ViewStates.Visible;
             }
@@ -59,7 +59,7 @@ namespace Bririfen.Droid.Adapters
 
         public override int ItemCount
         {
-            get { return deviceList.Count; }
+            get { return items.Count; }
         }
         #endregion
 

@@ -56,11 +56,11 @@ namespace Bririfen.Droid.Adapters
 
 				vhMore.MoreNewsButton.SetTextSize(ComplexUnitType.Sp, 15f);
 
-				vhMore.MoreNewsButton.SetPadding(Platform.ConvertPixelsToDip(20f), 0, Platform.ConvertPixelsToDip(20f), 0);
-				vhMore.MoreNewsButton.SetMinimumHeight(Platform.ConvertPixelsToDip(44f));
-				vhMore.MoreNewsButton.SetMinHeight(Platform.ConvertPixelsToDip(44f));
-				vhMore.MoreNewsButton.SetHeight(Platform.ConvertPixelsToDip(44f));
-				vhMore.MoreNewsButton.SetMaxHeight(Platform.ConvertPixelsToDip(44f));
+				vhMore.MoreNewsButton.SetPadding(Platform.ConvertDpToPixel(20f), 0, Platform.ConvertDpToPixel(20f), 0);
+				vhMore.MoreNewsButton.SetMinimumHeight(Platform.ConvertDpToPixel(44f));
+				vhMore.MoreNewsButton.SetMinHeight(Platform.ConvertDpToPixel(44f));
+				vhMore.MoreNewsButton.SetHeight(Platform.ConvertDpToPixel(44f));
+				vhMore.MoreNewsButton.SetMaxHeight(Platform.ConvertDpToPixel(44f));
 
 				vhMore.MoreNewsButton.Click -= MoreNewsButton_Click;
 				vhMore.MoreNewsButton.Click += MoreNewsButton_Click;

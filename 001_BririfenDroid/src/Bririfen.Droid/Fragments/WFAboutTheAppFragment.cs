@@ -228,7 +228,7 @@ namespace Bririfen.Droid.Fragments
 
             // create blue border above footer
             viewSpacing = new View(this.Activity);
-            viewSpacing.LayoutParameters = new ViewGroup.MarginLayoutParams(ViewGroup.LayoutParams.MatchParent, Platform.ConvertPixelsToDip(3));
+            viewSpacing.LayoutParameters = new ViewGroup.MarginLayoutParams(ViewGroup.LayoutParams.MatchParent, Platform.ConvertDpToPixel(3));
             viewSpacing.SetBackgroundColor(Color.ParseColor("#0090BF"));
             contentLayout.AddView(viewSpacing);
 
@@ -253,7 +253,7 @@ namespace Bririfen.Droid.Fragments
             footerLayout.AddView(image);
 
             //add youth logo footer view
-            footerLayoutParams = new RelativeLayout.LayoutParams(Platform.ConvertPixelsToDip(222), Platform.ConvertPixelsToDip(33));
+            footerLayoutParams = new RelativeLayout.LayoutParams(Platform.ConvertDpToPixel(222), Platform.ConvertDpToPixel(33));
             footerLayoutParams.AddRule(LayoutRules.CenterInParent);
 
             image = new ImageView(this.Activity);

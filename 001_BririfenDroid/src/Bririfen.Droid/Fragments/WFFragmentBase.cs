@@ -6,14 +6,14 @@ namespace Bririfen.Droid.Fragments
 {
     public class WFFragmentBase : Fragment
     {
-		protected int defaultPadding = Platform.ConvertPixelsToDip(20);
+		protected int defaultPadding = Platform.ConvertDpToPixel(20);
 		protected int fontSizeHeader = 22;
 		protected int fontSizeRegular = 17;
 		protected int fontSizeSmall = 15;
 		protected int fontSizeTiny = 12;
-		protected int buttonHeight = Platform.ConvertPixelsToDip(44);
-		protected int buttonPadding = Platform.ConvertPixelsToDip(10);
-		protected int buttonHeightSmall = Platform.ConvertPixelsToDip(28);
+		protected int buttonHeight = Platform.ConvertDpToPixel(44);
+		protected int buttonPadding = Platform.ConvertDpToPixel(10);
+		protected int buttonHeightSmall = Platform.ConvertDpToPixel(28);
 		protected int buttonFontSize = 15;
 		protected int buttonFontSizeSmall = 12;
 

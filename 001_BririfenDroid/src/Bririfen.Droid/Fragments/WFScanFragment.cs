@@ -574,10 +574,10 @@ namespace Bririfen.Droid.Fragments
             }
         }
 
-        bool CheckAppCompatibility(Version AppVersion, Version FirmwareVersion)
+        bool CheckAppCompatibility(Version appVersion, Version firmwareVersion)
         {
             // if App version is lower than the version the firmware supports, the user has to update the App
-            if (UpdateService.CompareVersions(AppVersion, FirmwareVersion, 2) < 0)
+            if (UpdateService.CompareVersions(appVersion, firmwareVersion, 2) < 0)
             {
                 Activity.RunOnUiThread(() =>
                 {
@@ -861,7 +861,7 @@ namespace Bririfen.Droid.Fragments
             return true;
         }
 
-        async Task<bool> SoftwareUpdateRetry(Version CurrentFirmwareVersion, Version LastRunningSoftwareOnDevice)
+        async Task<bool> SoftwareUpdateRetry(Version currentFirmwareVersion, Version lastRunningSoftwareOnDevice)
         {
             UpdateService updateService = new UpdateService();
 
@@ -871,8 +871,8 @@ namespace Bririfen.Droid.Fragments
             {
                 var variant = BTLEDeviceService.CurrentDeviceConfig.IsBus ? "IO-Link" : "Analog";
                 updateInfos = updateInfos.Where(u => u.Variants != null && u.Variants.Contains(variant)).ToList();
-                updateInfos = updateInfos.Where(u => u.RequiredFirmwareVersion <= CurrentFirmwareVersion).ToList();
-                updateInfos = updateInfos.Where(u => u.Version == LastRunningSoftwareOnDevice).ToList();
+                updateInfos = updateInfos.Where(u => u.RequiredFirmwareVersion <= currentFirmwareVersion).ToList();
+                updateInfos = updateInfos.Where(u => u.Version == lastRunningSoftwareOnDevice).ToList();
             }
 
             if (updateInfos == null || updateInfos.Count <= 0)

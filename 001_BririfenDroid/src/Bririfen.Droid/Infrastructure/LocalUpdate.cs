@@ -28,36 +28,36 @@ namespace Bririfen.Droid.Infrastructure
 
         public static (string, string) WriteFirmwareUpdateAssetFileToDisc(Version version)
         {
-            string FirmwareFile = null, ApplicationFile = null;
+            string apploaderFile = null, applicationFile = null;
             try
             {
-                var NamePart = version.ToString().Replace(".", "_") + "_";
-                var FwFileName = NamePart + "apploader.gbl";
-                var AppFileName = NamePart + "application.gbl";
+                var namePart = version.ToString().Replace(".", "_") + "_";
+                var apploaderFileName = namePart + "apploader.gbl";
+                var applicationFileName = namePart + "application.gbl";
 
-                FirmwareFile = WriteUpdateAssetFileToDisc(FwFileName, "Firmware", Android.App.Application.Context.Assets);
-                ApplicationFile = WriteUpdateAssetFileToDisc(AppFileName, "Firmware", Android.App.Application.Context.Assets);
+                apploaderFile = WriteUpdateAssetFileToDisc(apploaderFileName, "Firmware", Android.App.Application.Context.Assets);
+                applicationFile = WriteUpdateAssetFileToDisc(applicationFileName, "Firmware", Android.App.Application.Context.Assets);
             }
             catch { return (null, null); }
 
-            return (FirmwareFile, ApplicationFile);
+            return (apploaderFile, applicationFile);
         }
 
         /// <summary>
         /// Reads a given asset file from the android resource zip and writes it to the disk. 
         /// Used for run local updates in connected mode.
         /// </summary>
-        /// <param name="FileName">Name of the file.</param>
-        /// <param name="ResourceFolder">Subfolder in Assets directory.</param>
+        /// <param name="fileName">Name of the file.</param>
+        /// <param name="resourceFolder">Subfolder in Assets directory.</param>
         /// <param name="assets">Asset manager to read the file from.</param>
         /// <returns>File path to the written file on disc or NULL if write failed.</returns>
-        private static string WriteUpdateAssetFileToDisc(string FileName, string ResourceFolder, AssetManager assets)
+        private static string WriteUpdateAssetFileToDisc(string fileName, string resourceFolder, AssetManager assets)
         {
             try
             {
                 //read from assets
                 byte[] data = null;
-                using (var reader = new StreamReader(assets.Open(ResourceFolder + "/" + FileName)))
+                using (var reader = new StreamReader(assets.Open(resourceFolder + "/" + fileName)))
                 using (var ms = new MemoryStream())
                 {
                     reader.BaseStream.CopyTo(ms);
@@ -65,15 +65,15 @@ namespace Bririfen.Droid.Infrastructure
                 }
 
                 //Save it to the local file system directory
-                string FilePath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "updates");
-                if (!Directory.Exists(FilePath))
+                string folderPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), "updates");
+                if (!Directory.Exists(folderPath))
                 {
-                    Directory.CreateDirectory(FilePath);
+                    Directory.CreateDirectory(folderPath);
                 }
 
-                string FileFullName = System.IO.Path.Combine(FilePath, FileName);
-                File.WriteAllBytes(FileFullName, data);
-                return FileFullName;
+                string fileFullName = System.IO.Path.Combine(folderPath, fileName);
+                File.WriteAllBytes(fileFullName, data);
+                return fileFullName;
             }
             catch { }
             return null;

@@ -16,12 +16,6 @@ namespace Bririfen.Droid.Infrastructure
             return (int)(dp * ((int)metrics.DensityDpi / 160f));// 160 = NexusOne Standard
         }
 
-        internal static int ConvertPixelsToDip(float px)
-        {
-            var metrics = Application.Context.Resources.DisplayMetrics;
-            return (int)(px * ((int)metrics.DensityDpi / 160f)); // 160 = NexusOne Standard
-        }
-
         internal static int ConvertPixelsToDp(float px)
         {
             var metrics = Application.Context.Resources.DisplayMetrics;
