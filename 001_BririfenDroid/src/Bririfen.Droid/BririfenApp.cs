@@ -12,7 +12,7 @@ namespace Bririfen.Droid
         {
             //  Initialize Exception Handling 
             AppDomain.CurrentDomain.UnhandledException += HandleUnhandledException;
-    }
+        }
 
         public override void OnCreate()
         {

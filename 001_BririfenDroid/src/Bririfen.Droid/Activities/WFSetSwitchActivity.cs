@@ -126,7 +126,6 @@ namespace Bririfen.Droid.Activities
 
         private void spinner_ItemSelected(object sender, AdapterView.ItemSelectedEventArgs e)
         {
-            var spinner = (Spinner)sender;
             selectedSetting = e.Position;
         }
 

@@ -32,13 +32,11 @@ namespace Bririfen.Droid.Adapters
 		{
 			if (viewType == 1)
 			{
-				ViewHolders.NewsListItemViewHolder vh = new ViewHolders.NewsListItemViewHolder(LayoutInflater.From(parent.Context).Inflate(Resource.Layout.viewprototype_newslistitem, parent, false), OnClick);
-				return vh;
+				return new ViewHolders.NewsListItemViewHolder(LayoutInflater.From(parent.Context).Inflate(Resource.Layout.viewprototype_newslistitem, parent, false), OnClick);
 			}
 			else
 			{
-				ViewHolders.NewsListMoreItemViewHolder vh = new ViewHolders.NewsListMoreItemViewHolder(LayoutInflater.From(parent.Context).Inflate(Resource.Layout.viewprototype_newslistmoreitem, parent, false), null);
-				return vh;
+				return new ViewHolders.NewsListMoreItemViewHolder(LayoutInflater.From(parent.Context).Inflate(Resource.Layout.viewprototype_newslistmoreitem, parent, false), null);
 			}
 		}
 

@@ -235,8 +235,6 @@ namespace Bririfen.Droid.Fragments
             {
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
-                    LocationManager manager;
-                    manager = (LocationManager)Activity.GetSystemService(Context.LocationService);
                     AlertDialog.Builder alertDialog = new AlertDialog.Builder(Activity);
                     alertDialog.SetTitle("Bririfen");
                     alertDialog.SetMessage(LocalizedString.GetString("AndroidLocationServiceDisabled"));
